@@ -1,4 +1,5 @@
 using HidSharp;
+using HidSharp.Reports;
 using Lordario.Protocal.Config;
 using Lordario.Protocal.Entities;
 using Lordario.Protocal.Enum;

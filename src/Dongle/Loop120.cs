@@ -16,7 +16,6 @@ using Lordario.Protocal.Headset;
 using Lordario.Protocal.Interface;
 using Lordario.Protocal.Manager;
 using Lordario.Protocal.OTA;
-using Lordario.Protocal.Profile;
 using Lordario.Protocal.Queue;
 using Lordario.Protocal.Utils;
 using static Lordario.Protocal.Utils.HidDfu;

@@ -50,7 +50,7 @@ public class ProtocolData
         {
         }
 
-        public ProtocolData(byte reportId, ushort tag1, ushort tag2, byte[] value)
+        public ProtocolData(byte reportId, ushort tag1, ushort tag2, byte[] value = null)
         {
             this.ReportId = reportId;
             Tag1 = tag1;

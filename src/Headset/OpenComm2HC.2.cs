@@ -37,11 +37,11 @@ namespace Lordario.Protocal.Headset
                 {
                     // Opening and closing pairing mode use different command codes rather than one
                     // code with a flag.
-                    data = new ProtocolData(Lordario.Protocal.Enum.EnumDataCategory.SYSTEM_SETTINGS, 1, 0x1D);
+                    data = new ProtocolData((byte)Lordario.Protocal.Enum.EnumDataCategory.SYSTEM_SETTINGS, 1, 0x1D);
                 }
                 else
                 {
-                    data = new ProtocolData(Lordario.Protocal.Enum.EnumDataCategory.SYSTEM_SETTINGS, 1, 0x23);
+                    data = new ProtocolData((byte)Lordario.Protocal.Enum.EnumDataCategory.SYSTEM_SETTINGS, 1, 0x23);
                 }
                 var task = new TaskProtocolData(data.ToBytes());
 
@@ -76,7 +76,7 @@ namespace Lordario.Protocal.Headset
                 ProtocolData data;
                 if (isOpen)
                 {
-                    data = new ProtocolData(Lordario.Protocal.Enum.EnumDataCategory.SYSTEM_SETTINGS, 1, 0x11);
+                    data = new ProtocolData((byte)Lordario.Protocal.Enum.EnumDataCategory.SYSTEM_SETTINGS, 1, 0x11);
                 }
                 else
                 {

@@ -3,7 +3,6 @@ using Lordario.Protocal.Config;
 using Lordario.Protocal.Entities;
 using Lordario.Protocal.Enum;
 using Lordario.Protocal.Interface;
-using Lordario.Protocal.USBTools;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -336,9 +335,26 @@ namespace Lordario.Protocal.Headset
                 if (readData == null || readData.Count <= 0)
                 { return; }
 
+                // The whole list is replaced at once rather than merged, so devices missing from
+                // this reply disappear from the cache.
+                HistoryPairHeadsets = ParseHistoryPairDevices(readData[0]);
+
+            }catch(Exception)
+            {
+                return;
+            }
+
+
+        }
+
+        /// <summary>
+        /// Parses the pairing list reply that OpenComm2HC and OpenMeet share.
+        /// </summary>
+        internal static List<HistoryPairDevice> ParseHistoryPairDevices(byte[] readData)
+        {
             List<HistoryPairDevice> historyPairDeviceList = new List<HistoryPairDevice>();
 
-            var recvProtocolData = Entities.ProtocolData.FromBytes(readData[0]);
+            var recvProtocolData = Entities.ProtocolData.FromBytes(readData);
             var plength = recvProtocolData.PayloadLength;//返回实际数据长度
             var recvData = recvProtocolData.Value;
 
@@ -405,16 +421,7 @@ namespace Lordario.Protocal.Headset
                     }
                 }
 
-                // The whole list is replaced at once rather than merged, so devices missing from
-                // this reply disappear from the cache.
-                HistoryPairHeadsets = historyPairDeviceList;
-
-            }catch(Exception)
-            {
-                return;
-            }
-
-
+                return historyPairDeviceList;
         }
 
         /// <summary>

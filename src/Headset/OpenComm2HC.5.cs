@@ -5,8 +5,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Lordario.Protocal.Config;
 using Lordario.Protocal.Entities;
-using Lordario.Protocal.Entities.Bases;
-using Lordario.Protocal.Headset.Ext;
 using Lordario.Protocal.Interface;
 using Lordario.Protocal.Utils;
 using System;
@@ -17,8 +15,6 @@ namespace Lordario.Protocal.Headset
 {
 	public partial class OpenComm2HC : IHeadset
     {
-
-		private ProtocalLogger log;
 
         /// <summary>
         /// Sends the sync request carrying the update file's checksum; false only when the checksum

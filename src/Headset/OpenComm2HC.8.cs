@@ -1,15 +1,9 @@
-using Lordario.Protocal.Command;
-using Lordario.Protocal.Command.Commands;
 using Lordario.Protocal.Config;
-using Lordario.Protocal.Devices;
-using Lordario.Protocal.Devices.Interface;
 using Lordario.Protocal.Entities;
-using Lordario.Protocal.Event;
 using Lordario.Protocal.Interface;
 using Lordario.Protocal.Utils;
 using System;
 using System.Linq;
-using System.Runtime.Remoting.Messaging;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;

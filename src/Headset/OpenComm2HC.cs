@@ -1,8 +1,4 @@
-using Lordario.Protocal.Bean;
-using Lordario.Protocal.BluetoothImpl;
-using Lordario.Protocal.BluetoothImpl.Util;
 using Lordario.Protocal.Entities;
-using Lordario.Protocal.Enums;
 using Lordario.Protocal.Enum;
 using Lordario.Protocal.Interface;
 using Lordario.Protocal.Utils;

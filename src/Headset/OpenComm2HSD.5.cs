@@ -1,8 +1,9 @@
 using Lordario.Protocal.Config;
 using Lordario.Protocal.Entities;
-using Lordario.Protocal.Helper;
 using Lordario.Protocal.Interface;
+using Lordario.Protocal.Utils;
 using System;
+using System.Threading;
 
 namespace Lordario.Protocal.Headset
 {
@@ -127,5 +128,184 @@ namespace Lordario.Protocal.Headset
 
             return true;
         }
+
+        #region OTA requests, as OpenComm2HC sends them
+
+        public override bool IsUpgrade()
+        {
+            #region call wakeup
+            int i = 0;
+            // Up to 10 checks, each after a 500 ms wait, so about 5 s at most. Every failed check
+            // triggers another SPP connect on 0x1101.
+            while (i < 10)
+            {
+                Thread.Sleep(500);
+
+                //唤醒查看耳机是否在线
+                if (Proxy.GetHeadsetSppStaus(0x1101))
+                {
+                    break;
+                }
+
+                i++;
+                Proxy.ConnectHeadsetSsp(MacByte, 0x1101);
+            }
+            #endregion
+
+            #region Test OTA Connect
+            bool otaUpgradeConnectRet = OTAUpgradeConnect();
+
+            if (otaUpgradeConnectRet)
+            {
+                this.OTAUpgradeDisconnect();
+            }
+            #endregion Test OTA Connect
+
+            // True only when the test connect did not get a success reply. A successful test
+            // connect is disconnected first, so StartUpgrade can connect again.
+            return !otaUpgradeConnectRet;
+        }
+
+        /// <summary>
+        /// OTA 注册
+        /// </summary>
+        /// <returns></returns>
+        public bool OTARegistrationNotice()
+        {
+            int i = 0;
+            // Waits 2 s, then makes up to 3 attempts 500 ms apart. The first reply decides the
+            // result: success means command 0xC001 with status byte 0.
+            Thread.Sleep(2000);
+            while (i < 3)
+            {
+                try
+                {
+                    if (Proxy != null)
+                    {
+                        byte[] Payload = { 0x12 };
+
+                        DataFrame dataFrame = new DataFrame(0xFF, 0x01, 0, (byte)Payload.Length, 0x0A, 0x4001, Payload);
+
+                        log.Info("OTARegistrationNotice");
+                        DataFrame receiveDataFrame = Proxy.SendOTAMessage(dataFrame);
+
+                        if (receiveDataFrame != null)
+                        {
+                            byte[] payload = receiveDataFrame.Payload;
+                            return receiveDataFrame.Command == 0xC001 && payload[0] == 0x00;
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    // Exceptions are logged and the next attempt follows.
+                    log.Error(e.Message);
+                }
+                i++;
+                Thread.Sleep(500);
+            }
+
+            // Also reached when all 3 attempts got no reply or threw.
+            return true;
+        }
+
+        /// <summary>
+        /// OTA 连接
+        /// </summary>
+        /// <returns></returns>
+        public bool OTAUpgradeConnect()
+        {
+            if (Proxy != null)
+            {
+                Thread.Sleep(1000);
+
+                DataFrame dataFrame = new DataFrame(0xFF, 0x01, 0, 0, 0x0A, 0x640, null);
+
+                log.Info("OTAUpgradeConnect");
+                DataFrame receiveDataFrame = Proxy.SendOTAMessage(dataFrame);
+
+                // A missing reply counts as failure.
+                if (receiveDataFrame == null)
+                    return false;
+
+                byte[] payload = receiveDataFrame.Payload;
+                // Success requires the reply command 0x8640, which is the request 0x640 with the
+                // high bit set, and a payload whose first byte is 0.
+                return receiveDataFrame.Command == 0x8640 && payload[0] == 0x00;
+            }
+            // With no Proxy, nothing is sent and the result is true.
+            return true;
+        }
+
+        /// <summary>
+        /// Sends the sync request carrying the update file's checksum; false only when the checksum
+        /// is absent or the reply is not a success, true when Proxy is null or an exception is
+        /// caught.
+        /// </summary>
+        public bool OTAUpgradeSyncReq()
+	    {
+            if (Proxy != null)
+            {
+            try
+            {
+                // Payload is these three header bytes followed by every byte of Proxy.FileMd5.
+                var head = new byte[] { 0x13, 0x00, 0x04, };
+                    if (Proxy.FileMd5 == null)
+                    {
+                        return false;
+                    }
+                Thread.Sleep(1000);
+                head = HidDataUtil.ConcatArrays(head, Proxy.FileMd5);
+				DataFrame frame = new DataFrame(0xff, 0x01, 0x00, (byte)(head.Length), 0x0A, 0x0642, head);
+				log.Info("OTAUpgradeSyncReq");
+                var receive = (DataFrame)(Proxy.SendOTAMessage(frame));
+				var payload = receive.Payload;
+					// Success means the reply command is the request command 0x0642 with its
+					// 0x8000 bit set (0x8642) and the first payload byte is zero.
+					return receive.Command == 0x8642 && payload[0] == 0x00;
+				}
+			catch (Exception ex)
+			{
+				log.Error(ex.Message);
+			}
+            }
+            return true;
+		}
+
+		public bool OTAUpgradeStartReq()
+		{
+			if (Proxy != null)
+			{
+                var head = new byte[] { 0x01, 0x00, 0x00 };
+				DataFrame frame = new DataFrame(0xff, 0x01, 0x00, (byte)(head.Length), 0x0A, 0x0642, head);
+					log.Info("OTAUpgradeStartReq");
+                var receive = (DataFrame)(Proxy.SendOTAMessage(frame));
+				var payload = receive.Payload;
+                return receive.Command == 0x8642 && payload[0] == 0x00;
+            }
+            return true;
+		}
+
+		/// <summary>
+		/// Progress is set to 2 and sent before the null check on Proxy, so a null Proxy throws
+		/// here rather than returning true.
+		/// </summary>
+		public bool OTAUpgradeStartDataReq()
+		{
+            OTAProgress = 2;
+                    Proxy.SendOTAProgress(new UpgradeProgressEventParam(UpgradeErrorCode.IN_PROGRESS, 2, this.Name));
+			if (Proxy != null)
+			{
+				var head = new byte[] { 0x15, 0x00, 0x00 };
+				DataFrame frame = new DataFrame(0xff, 0x01, 0x00, (byte)(head.Length), 0x0A, 0x0642, head);
+				log.Info("OTAUpgradeStartDataReq");
+                var receive = (DataFrame)(Proxy.SendOTAMessage(frame));
+                    var payload = receive.Payload;
+                return receive.Command == 0x8642 && payload[0] == 0x00;
+			}
+            return true;
+		}
+
+        #endregion
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading;
 using Newtonsoft.Json;
-using Lordario.Protocal.BaseClass;
 using Lordario.Protocal.Config;
 using Lordario.Protocal.Entities;
 using Lordario.Protocal.Interface;

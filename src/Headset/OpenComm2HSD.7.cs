@@ -1,8 +1,6 @@
 using HidSharp;
 using Lordario.Protocal.Config;
 using Lordario.Protocal.Entities;
-using Lordario.Protocal.Enums;
-using Lordario.Protocal.Enums.Headset;
 using Lordario.Protocal.Interface;
 using Lordario.Protocal.Utils;
 using System;

@@ -1,5 +1,4 @@
 using Lordario.Protocal.Entities;
-using Lordario.Protocal.Events;
 using Lordario.Protocal.Interface;
 using Lordario.Protocal.Utils;
 

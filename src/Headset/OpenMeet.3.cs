@@ -1,7 +1,5 @@
 using Lordario.Protocal.Entities;
 using Lordario.Protocal.Enum;
-using Lordario.Protocal.Helper;
-using Lordario.Protocal.HidOperate;
 using Lordario.Protocal.Interface;
 
 namespace Lordario.Protocal.Headset

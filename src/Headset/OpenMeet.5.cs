@@ -1,6 +1,4 @@
 using Lordario.Protocal.Entities;
-using Lordario.Protocal.Helper;
-using Lordario.Protocal.Hidsharp;
 using Lordario.Protocal.Interface;
 
 namespace Lordario.Protocal.Headset

@@ -6,7 +6,6 @@ using HidSharp;
 using Newtonsoft.Json;
 using Lordario.Protocal.Entities;
 using Lordario.Protocal.Enum;
-using Lordario.Protocal.Instruct;
 
 namespace Lordario.Protocal.Interface
 {

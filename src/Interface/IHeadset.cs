@@ -302,7 +302,7 @@ namespace Lordario.Protocal.Interface
             HeadsetEvent?.Invoke(this, headsetEvent);
         }
         
-        public object Proxy { get; set; }
+        public dynamic Proxy { get; set; }
         /// <summary>
         /// 耳机mac地址
         /// </summary>

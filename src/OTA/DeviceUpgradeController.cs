@@ -10,7 +10,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using Lordario.Protocal.Config;
-using Lordario.Protocal.Control;
 using Lordario.Protocal.Dongle;
 using Lordario.Protocal.Entities;
 using Lordario.Protocal.Headset;

@@ -1,8 +1,6 @@
 using Newtonsoft.Json;
 using Lordario.Protocal.Config;
 using Lordario.Protocal.Entities;
-using Lordario.Protocal.Entities.Req;
-using Lordario.Protocal.Service;
 using Lordario.Protocal.Utils;
 using System;
 
@@ -42,7 +40,7 @@ namespace Lordario.Protocal.OTA
             log.Info("OTARegistrationNotice");
             // The prepare frame carries the MTU opcode as its only payload byte.
             byte[] payload = { OpCodes.OTA_PREPARE_MTU };
-            DataFrame message = new DataFrame(AccFeaId.MAIN_SETTING, OpCodes.OP_REQUEST, 0, payload.Length, ModuleId.OTA, InteractionCommand.OTA_COMMAND_PREPARE, payload);
+            DataFrame message = new DataFrame(AccFeaId.MAIN_SETTING, OpCodes.OP_REQUEST, 0, (byte)payload.Length, ModuleId.OTA, InteractionCommand.OTA_COMMAND_PREPARE, payload);
             _proxy.SendOTAMessage(message);
         }
 
@@ -60,7 +58,7 @@ namespace Lordario.Protocal.OTA
             // Two bytes follow the opcode, and the file digest is appended after them.
             byte[] payload = { OpCodes.OPCODE_UPGRADE_BEGIN, 0x00, 0x04 };
             payload = HidDataUtil.ConcatArrays(payload, fileMd5);
-            DataFrame message = new DataFrame(AccFeaId.MAIN_SETTING, OpCodes.OP_REQUEST, 0, payload.Length, ModuleId.OTA, InteractionCommand.OTA_COMMAND_UPGRADE, payload);
+            DataFrame message = new DataFrame(AccFeaId.MAIN_SETTING, OpCodes.OP_REQUEST, 0, (byte)payload.Length, ModuleId.OTA, InteractionCommand.OTA_COMMAND_UPGRADE, payload);
             _proxy.SendOTAMessage(message);
         }
 
@@ -71,7 +69,7 @@ namespace Lordario.Protocal.OTA
 
             byte[] payload = { OpCodes.OPCODE_UPGRADE_STATE_REQ, 0x00, 0x00 };
 
-            DataFrame message = new DataFrame(AccFeaId.MAIN_SETTING, OpCodes.OP_REQUEST, 0, payload.Length, ModuleId.OTA, InteractionCommand.OTA_COMMAND_UPGRADE, payload);
+            DataFrame message = new DataFrame(AccFeaId.MAIN_SETTING, OpCodes.OP_REQUEST, 0, (byte)payload.Length, ModuleId.OTA, InteractionCommand.OTA_COMMAND_UPGRADE, payload);
             _proxy.SendOTAMessage(message);
         }
 
@@ -80,7 +78,7 @@ namespace Lordario.Protocal.OTA
         {
             log.Info("OTAUpgradeStartDataReq");
             byte[] payload = { OpCodes.OPCODE_UPGRADE_START_DATA_REQ, 0x00, 0x00 };
-            DataFrame message = new DataFrame(AccFeaId.MAIN_SETTING, OpCodes.OP_REQUEST, 0, payload.Length, ModuleId.OTA, InteractionCommand.OTA_COMMAND_UPGRADE, payload);
+            DataFrame message = new DataFrame(AccFeaId.MAIN_SETTING, OpCodes.OP_REQUEST, 0, (byte)payload.Length, ModuleId.OTA, InteractionCommand.OTA_COMMAND_UPGRADE, payload);
             _proxy.SendOTAMessage(message);
         }
 
@@ -144,7 +142,7 @@ namespace Lordario.Protocal.OTA
 
                     // This frame uses feature id 0xff, unlike the command frames that use
                     // MAIN_SETTING, and goes through OTATransferData rather than SendOTAMessage.
-                    DataFrame message = new DataFrame(0xff, OpCodes.OP_REQUEST, 0, payload.Length, ModuleId.OTA, InteractionCommand.OTA_COMMAND_UPGRADE, payload);
+                    DataFrame message = new DataFrame(0xff, OpCodes.OP_REQUEST, 0, (byte)payload.Length, ModuleId.OTA, InteractionCommand.OTA_COMMAND_UPGRADE, payload);
                     log.Info("OTATransferData : " + BitConverter.ToString(message.ToBytes()).Replace("-", ""));
                     _proxy.OTATransferData(message);
 
@@ -170,7 +168,7 @@ namespace Lordario.Protocal.OTA
             log.Info("OTAUpgradeIsCsrValidDoneReq");
             byte[] payload = { OpCodes.OPCODE_UPGRADE_IS_CSR_VALID_REQ, 0x00, 0x04 };
             payload = HidDataUtil.ConcatArrays(payload, fileMd5);
-            DataFrame message = new DataFrame(AccFeaId.MAIN_SETTING, OpCodes.OP_REQUEST, 0, payload.Length, ModuleId.OTA, InteractionCommand.OTA_COMMAND_UPGRADE, payload);
+            DataFrame message = new DataFrame(AccFeaId.MAIN_SETTING, OpCodes.OP_REQUEST, 0, (byte)payload.Length, ModuleId.OTA, InteractionCommand.OTA_COMMAND_UPGRADE, payload);
             _proxy.SendOTAMessage(message);
         }
 
@@ -181,7 +179,7 @@ namespace Lordario.Protocal.OTA
             // These responses carry one data byte of zero after the two bytes that follow the
             // opcode.
             byte[] payload = { OpCodes.OPCODE_UPGRADE_TRANSFER_COMPLETE_RES, 0x00, 0x01, 0x00 };
-            DataFrame message = new DataFrame(AccFeaId.MAIN_SETTING, OpCodes.OP_REQUEST, 0, payload.Length, ModuleId.OTA, InteractionCommand.OTA_COMMAND_UPGRADE, payload);
+            DataFrame message = new DataFrame(AccFeaId.MAIN_SETTING, OpCodes.OP_REQUEST, 0, (byte)payload.Length, ModuleId.OTA, InteractionCommand.OTA_COMMAND_UPGRADE, payload);
 
             _proxy.SendOTAMessage(message);
         }
@@ -191,7 +189,7 @@ namespace Lordario.Protocal.OTA
         {
             log.Info("OTAUpgradeInProgressRes");
             byte[] payload = { OpCodes.OPCODE_UPGRADE_IN_PROGRESS_RES, 0x00, 0x01, 0x00 };
-            DataFrame message = new DataFrame(AccFeaId.MAIN_SETTING, OpCodes.OP_REQUEST, 0, payload.Length, ModuleId.OTA, InteractionCommand.OTA_COMMAND_UPGRADE, payload);
+            DataFrame message = new DataFrame(AccFeaId.MAIN_SETTING, OpCodes.OP_REQUEST, 0, (byte)payload.Length, ModuleId.OTA, InteractionCommand.OTA_COMMAND_UPGRADE, payload);
 
             _proxy.SendOTAMessage(message);
         }
@@ -201,7 +199,7 @@ namespace Lordario.Protocal.OTA
         {
             log.Info("UPGRADE_IN_PROGRESS_RES");
             byte[] payload = { OpCodes.OPCODE_UPGRADE_COMMIT_CFM, 0x00, 0x01, 0x00 };
-            DataFrame message = new DataFrame(AccFeaId.MAIN_SETTING, OpCodes.OP_REQUEST, 0, payload.Length, ModuleId.OTA, InteractionCommand.OTA_COMMAND_UPGRADE, payload);
+            DataFrame message = new DataFrame(AccFeaId.MAIN_SETTING, OpCodes.OP_REQUEST, 0, (byte)payload.Length, ModuleId.OTA, InteractionCommand.OTA_COMMAND_UPGRADE, payload);
 
             _proxy.SendOTAMessage(message);
         }
@@ -211,7 +209,7 @@ namespace Lordario.Protocal.OTA
             log.Info("OTAUnregister");
             // Uses the same MTU payload as the prepare frame but with command id 16386.
             byte[] payload = { OpCodes.OTA_PREPARE_MTU };
-            DataFrame message = new DataFrame(AccFeaId.MAIN_SETTING, OpCodes.OP_REQUEST, 0, payload.Length, ModuleId.OTA, (ushort)16386, payload);
+            DataFrame message = new DataFrame(AccFeaId.MAIN_SETTING, OpCodes.OP_REQUEST, 0, (byte)payload.Length, ModuleId.OTA, (ushort)16386, payload);
             _proxy.SendOTAMessage(message);
         }
 
@@ -225,7 +223,7 @@ namespace Lordario.Protocal.OTA
         public void Abort()
         {
             byte[] payload = { OpCodes.OPCODE_ABORT, 0x00, 0x00 };
-            DataFrame message = new DataFrame(AccFeaId.MAIN_SETTING, OpCodes.OP_REQUEST, 0, payload.Length, ModuleId.OTA, InteractionCommand.OTA_COMMAND_UPGRADE, payload);
+            DataFrame message = new DataFrame(AccFeaId.MAIN_SETTING, OpCodes.OP_REQUEST, 0, (byte)payload.Length, ModuleId.OTA, InteractionCommand.OTA_COMMAND_UPGRADE, payload);
             _proxy.SendOTAMessage(message);
         }
     }

@@ -1,0 +1,9 @@
+namespace Lordario.Protocal.Enum
+{
+    public enum EnumDongleWorkMode
+    {
+        NORMAL,
+        CALL,
+        MUSIC
+    }
+}

@@ -1,0 +1,10 @@
+namespace Lordario.Protocal.Enum
+{
+    public enum HeadsetEventEnum
+    {
+        REFRESH,
+        LOW_BATTERY,
+        CHARGING,
+        NOT_CHARGING
+    }
+}
