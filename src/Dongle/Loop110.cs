@@ -547,6 +547,7 @@ namespace Lordario.Protocal.Dongle
         {
             HeadsetInfo headsetInfo = new HeadsetInfo();
             headsetInfo.Name = pairHeadset.Name;
+            headset.Name = pairHeadset.Name;
 
             byte[] macByte = pairHeadset.MacByte;
             headsetInfo.MacByte = macByte;

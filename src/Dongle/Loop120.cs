@@ -937,6 +937,7 @@ namespace Lordario.Protocal.Dongle
 
             HeadsetInfo headsetInfo = new HeadsetInfo();
             headsetInfo.Name = headsetName;
+            headset.Name = headsetName;
             headsetInfo.MacByte = headsetMac;
             headset.MacByte = headsetMac;
             string mac = BitConverter.ToString(headsetMac).Replace("-", ":");
