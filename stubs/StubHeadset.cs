@@ -121,7 +121,7 @@ public abstract class StubHeadset
         ushort vendorId = (ushort)(frame[4] << 8 | frame[5]);
         ushort command = (ushort)(frame[6] << 8 | frame[7]);
         byte[] payload = frame.Skip(8).ToArray();
-        if (vendorId == 0x0A || vendorId == 0x1D)
+        if (vendorId == 0x1D || command == 0x4001 || command == 0x4002 || command >= 0x0640 && command <= 0x0642)
         {
             HandleOta(dongle, vendorId == 0x1D, command, payload);
         }
