@@ -37,10 +37,6 @@ public class StubHidDevice : HidDevice
 
     public override string GetFileSystemName() => DevicePath;
 
-    public override string GetFriendlyName() => _dongle.ProductName;
-
-    public override string GetManufacturer(GetStringFlags flags) => "Lordario";
-
     public override string GetProductName(GetStringFlags flags) => _dongle.ProductName;
 
     public override string GetSerialNumber(GetStringFlags flags) => _dongle.SerialNumber;

@@ -91,12 +91,8 @@ namespace Lordario.Protocal.Manager
 
                 foreach (string sn in _dongles.Keys.Where(sn => !present.ContainsKey(sn)).ToList())
                 {
-                    _dongles.TryRemove(sn, out IDongle dongle);
+                    _dongles.TryRemove(sn, out _);
                     log.Info("Connector dongle removed: " + sn);
-                    foreach (IHeadset headset in _headsets.Values.Where(headset => ReferenceEquals(headset.Proxy, dongle)).ToList())
-                    {
-                        RemoveHeadset(headset.Mac);
-                    }
                     OnConnectorEvent(EnumConnector.DONGLE_REMOVED, sn, null);
                 }
 
