@@ -131,7 +131,7 @@ public class StubLoop120 : StubDongle
 
     private byte[] Set(int tag2, byte[] value)
     {
-        StubHeadset headset = value.Length >= 6 ? PairingList.Concat(InRange).FirstOrDefault(h => h.Address.SequenceEqual(value.Take(6))) : null;
+        StubHeadset headset = Find(value);
         switch (tag2)
         {
             case 0x01:
@@ -183,7 +183,7 @@ public class StubLoop120 : StubDongle
         {
             return;
         }
-        StubHeadset headset = value?.Length >= 6 ? PairingList.Concat(InRange).FirstOrDefault(h => h.Address.SequenceEqual(value.Take(6))) : null;
+        StubHeadset headset = Find(value);
         switch (tag2)
         {
             case 0x01:
@@ -234,6 +234,14 @@ public class StubLoop120 : StubDongle
                 }
                 break;
         }
+    }
+
+    /// <summary>
+    /// The paired or nearby headset whose address starts the value, or null.
+    /// </summary>
+    private StubHeadset Find(byte[] value)
+    {
+        return value?.Length >= 6 ? PairingList.Concat(InRange).FirstOrDefault(h => h.Address.SequenceEqual(value.Take(6))) : null;
     }
 
     /// <summary>

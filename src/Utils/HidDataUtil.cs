@@ -10,11 +10,11 @@ namespace Lordario.Protocal.Utils
     public static class HidDataUtil
     {
         /// <summary>
-        /// Joins the arrays in order; a null array adds nothing.
+        /// Joins the arrays in order.
         /// </summary>
         public static byte[] ConcatArrays(params byte[][] arrays)
         {
-            return arrays.Where(array => array != null).SelectMany(array => array).ToArray();
+            return arrays.SelectMany(array => array).ToArray();
         }
 
         /// <summary>
