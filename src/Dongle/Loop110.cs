@@ -149,7 +149,7 @@ namespace Lordario.Protocal.Dongle
                         {
                             // The task must be in waitingReadList before run() writes it, so that
                             // a fast reply arriving on the NotifyUsb thread can find it.
-                            waitingReadList.Add(taskProtocolData);
+                            lock (lockWaitingRead) waitingReadList.Add(taskProtocolData);
 
                             TaskProtocolData dequeueItem;
                             writeQueue.TryDequeue(out dequeueItem);
@@ -177,9 +177,10 @@ namespace Lordario.Protocal.Dongle
             bool isExistWaitingWriteData = false;
             byte[] writeData = taskProtocolData.WriteData;
             byte reportId = writeData[0];
-            // The loop iterates over a snapshot because the reader thread removes entries from
-            // waitingReadList while this runs.
-            List<TaskProtocolData> waitingReadListCopy = new List<TaskProtocolData>(waitingReadList);
+            // The loop iterates over a snapshot, taken under lockWaitingRead, because the reader
+            // thread removes entries from waitingReadList while this runs.
+            List<TaskProtocolData> waitingReadListCopy;
+            lock (lockWaitingRead) waitingReadListCopy = new List<TaskProtocolData>(waitingReadList);
             if (0x10 == reportId)
             {
                 // For report 0x10, the DataFrame starts at offset 5, after the report id and four
@@ -931,6 +932,7 @@ namespace Lordario.Protocal.Dongle
                         else
                         {
                             TaskProtocolData task = null;
+                            lock (lockWaitingRead)
                             foreach (TaskProtocolData taskProtocolData in waitingReadList)
                             {
                                 byte[] waitingTaskWriteData = taskProtocolData.WriteData;
@@ -1045,6 +1047,7 @@ namespace Lordario.Protocal.Dongle
                     else
                     {
                         TaskProtocolData task = null;
+                        lock (lockWaitingRead)
                         foreach (TaskProtocolData taskProtocolData in waitingReadList)
                         {
                             ProtocolData110 waitingData = ProtocolData110.FromBytes(taskProtocolData.WriteData);

@@ -163,7 +163,7 @@ namespace Lordario.Protocal.Dongle
                         continue;
                     }
                     // 加入等待读取队列
-                    waitingReadList.Add(task);
+                    lock (lockWaitingRead) waitingReadList.Add(task);
                     // 写入发送队列
                     writeQueue.TryDequeue(out TaskProtocolData task2);
                     // The task is already in waitingReadList when it runs, so the listener thread
@@ -242,15 +242,16 @@ namespace Lordario.Protocal.Dongle
         /// <summary>
         /// Returns true when an unfinished request with the same key is in waitingReadList. The key
         /// is the SSP command for head byte 16 (0x10), and Tag1 plus Tag2 otherwise. A request
-        /// whose packet does not parse returns false and is sent normally. The list is copied first
-        /// because the listener thread removes entries from it.
+        /// whose packet does not parse returns false and is sent normally. The list is copied under
+        /// lockWaitingRead first, because the listener thread removes entries from it.
         /// </summary>
         private bool CheckIsExistWaitingWriteData(TaskProtocolData taskProtocolData)
         {
             var res = false;
             var writeDatas = taskProtocolData.WriteData;
             var headByte = writeDatas[0];
-            List<TaskProtocolData> tasks = new List<TaskProtocolData>(waitingReadList);
+            List<TaskProtocolData> tasks;
+            lock (lockWaitingRead) tasks = new List<TaskProtocolData>(waitingReadList);
             if (16 == headByte)
             {
                 // sype 16
@@ -1603,6 +1604,7 @@ namespace Lordario.Protocal.Dongle
                     }
 
                     TaskProtocolData task = null;
+                    lock (lockWaitingRead)
                     foreach (var waitingTask in waitingReadList)
                     {
                         var data = waitingTask.WriteData;
@@ -1692,6 +1694,7 @@ namespace Lordario.Protocal.Dongle
                         }
                         
                         TaskProtocolData task = null;
+                        lock (lockWaitingRead)
                         foreach (var waitingTask in waitingReadList)
                         {
                             var data = waitingTask.WriteData;
@@ -1742,6 +1745,7 @@ namespace Lordario.Protocal.Dongle
                 if (protocolData.TotalPackageNumber == packageOrder)
                 {
                     TaskProtocolData task = null;
+                    lock (lockWaitingRead)
                     foreach (var waitingTask in waitingReadList)
                     {
                         var data = waitingTask.WriteData;
