@@ -122,7 +122,8 @@ public class HeadsetTests : IDisposable
         headset.SetPairStatus(true);
         headset.PlayPromptSound(EnumHeadsetSoundVolume.LOW);
 
-        Until(() => stub.PlayedPromptVolume == (byte)EnumHeadsetSoundVolume.LOW);
+        // Replies are handled in order, so the last reply-bearing setting being in place means the others are too.
+        Until(() => stub.PlayedPromptVolume == (byte)EnumHeadsetSoundVolume.LOW && headset.MicMuteAlertStatus);
         Assert.Equal((5, 3, true, 3), (stub.Language, stub.Eq, stub.DualConnection, stub.Volume));
         Assert.Equal((true, true, true, true, 300, true, true), (stub.KeyTone, stub.BusyLight, stub.AutomaticRejection, stub.PcAudioPriority, stub.SleepTime, stub.MicMuteAlert, stub.PairingMode));
         Assert.Equal((EnumHeadsetLanguage.FRENCH, EnumHeadsetEQ.BASS, true, EnumHeadsetSoundVolume.HIGH), (headset.Language, headset.EQ, headset.IsDualConnection, headset.Soundvolume));
