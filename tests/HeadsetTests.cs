@@ -206,16 +206,22 @@ public class HeadsetTests : IDisposable
     public void AReplyWithAnErrorStatusLeavesThePropertyAsItWas()
     {
         var stub = StubReportHeadset.OpenComm2HC(NewMac());
+        var phone = Paired("Phone", connected: true);
+        stub.PairingList.Add(phone);
         var headset = Connect<OpenComm2HC>(stub);
-        Until(() => headset.EQ == EnumHeadsetEQ.STANDARD);
+        Until(() => headset.EQ == EnumHeadsetEQ.STANDARD && headset.HistoryPairHeadsets?.Count == 1);
         stub.Busy = true;
+        lock (_events) _events.Clear();
 
         headset.SetEQ(EnumHeadsetEQ.BASS);
         headset.SetLanguage(EnumHeadsetLanguage.SPANISH);
+        headset.DisconnectDevice(phone.Address);
         System.Threading.Thread.Sleep(500);
 
         Assert.Equal((EnumHeadsetEQ.STANDARD, EnumHeadsetLanguage.ENGLISH), (headset.EQ, headset.Language));
         Assert.Equal((1, 1), (stub.Eq, stub.Language));
+        Assert.True(headset.HistoryPairHeadsets.Single().Status);
+        lock (_events) Assert.Empty(_events);
     }
 
     public static IEnumerable<object[]> Models() => new[]

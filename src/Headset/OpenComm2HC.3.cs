@@ -504,14 +504,18 @@ namespace Lordario.Protocal.Headset
             var recvData = recvProtocolData.Value;
             var result = recvData[0]; //返回状态
 
-            // The reply status is not checked here, so the cached entry is marked disconnected
-            // whatever the device answered.
-            var cacheData = HistoryPairHeadsets.Find(item => item.MacByte.SequenceEqual(_disConnectMac));
-
-            cacheData.Status = false;
-            HeadsetEventData headsetEventData = new HeadsetEventData();
-            headsetEventData.EventEnum = HeadsetEventEnum.REFRESH;
-            OnHeadsetEvent(headsetEventData);
+            if (0x00 == result)
+            {
+                // An address missing from the cached list has no entry to mark.
+                var cacheData = HistoryPairHeadsets.Find(item => item.MacByte.SequenceEqual(_disConnectMac));
+                if (cacheData != null)
+                {
+                    cacheData.Status = false;
+                }
+                HeadsetEventData headsetEventData = new HeadsetEventData();
+                headsetEventData.EventEnum = HeadsetEventEnum.REFRESH;
+                OnHeadsetEvent(headsetEventData);
+            }
         }
 
         #endregion

@@ -149,6 +149,7 @@ namespace Lordario.Protocal.Headset
                         // 升级失败
                         UpgradeProgressEventParam param = new UpgradeProgressEventParam(UpgradeErrorCode.FAILED, 0, this.Name);
                         Proxy.SendOTAProgress(param);
+                        return;
                     }
 
                     log.Info("OTA START");
@@ -169,6 +170,7 @@ namespace Lordario.Protocal.Headset
                         UpgradeProgressEventParam param = new UpgradeProgressEventParam(UpgradeErrorCode.FAILED, 0, this.Name);
                         Proxy.SendOTAProgress(param);
                         this.OTAAbortReq();
+                        return;
                     }
 
                     this.OTAUpgradeSyncReq();
@@ -250,8 +252,8 @@ namespace Lordario.Protocal.Headset
                 Thread.Sleep(500);
             }
 
-            // Also reached when all 3 attempts got no reply or threw.
-            return true;
+            // Reached when all 3 attempts got no reply or threw.
+            return false;
         }
 
         /// <summary>

@@ -30,6 +30,9 @@ namespace Lordario.Protocal.Headset
                 {
                     throw new ArgumentOutOfRangeException("请求的字节数必须大于0");
                 }
+                // The offset moves the read position before the end check and before any bytes
+                // are copied, so a retry or skip starts, and is measured, from the shifted point.
+                this.currentIndex += offset;
                 // 是否最后一块数据
                 bool isLastData = requestCount >= _fileBytes.Length - this.currentIndex;
                 // The request is clamped to the bytes left, so the final chunk never reads past
@@ -39,14 +42,10 @@ namespace Lordario.Protocal.Headset
                 int surplus = requestCount;
                 bool success = true;
 
-                // The offset moves the read position before any bytes are copied, so a retry or
-                // skip starts from the shifted point.
-                this.currentIndex += offset;
                 while (surplus > 0 && Proxy.IsOTAStart)
                 {
                     int readCount = Math.Min(maxTranportDataSize, surplus);
-                    // The offset may push the index past the length checked in the clamp above, so
-                    // each chunk is limited again against the real end of the array.
+                    // Each chunk is also limited against the real end of the array.
                     if (this.currentIndex + readCount > _fileBytes.Length)
                     {
                         readCount = _fileBytes.Length - this.currentIndex;
@@ -62,9 +61,8 @@ namespace Lordario.Protocal.Headset
                     byte[] sendBuffer = new byte[buffer.Length + 4];
                     sendBuffer[0] = 0x04; // command id;
                     sendBuffer[2] = (byte)(buffer.Length + 1); // Payload Length
-                    // Every chunk in a call that reaches the end of the file carries this flag,
-                    // not only the very last chunk.
-                    sendBuffer[3] = isLastData ? (byte)0x01 : (byte)0x00; // 是否是最后一块 1 is last data
+                    // Only the chunk that reaches the end of the file carries this flag.
+                    sendBuffer[3] = isLastData && surplus == 0 ? (byte)0x01 : (byte)0x00; // 是否是最后一块 1 is last data
 
                     Array.Copy(buffer, 0, sendBuffer, 4, buffer.Length);
 
@@ -95,8 +93,7 @@ namespace Lordario.Protocal.Headset
                     if (Proxy.IsOTATransportReadError)
                     {
                         this.log.Error("IsOTATransportReadError");
-                        // This exit leaves success set to true. The stream is not closed, and the
-                        // MD5 check can still run if this was the last block.
+                        success = false;
                         break;
                     }
 
@@ -122,8 +119,11 @@ namespace Lordario.Protocal.Headset
                     if (isLastData)
                     {
                         // The MD5 check is sent only after the whole last block has gone out with
-                        // no error.
-                        this.OTAUpgradeIsCsrValidDoneReq();
+                        // no error; a rejected check fails the upgrade.
+                        if (!this.OTAUpgradeIsCsrValidDoneReq())
+                        {
+                            this.StopUpgrade(new UpgradeProgressEventParam(UpgradeErrorCode.FAILED, 0, this.Name));
+                        }
                     }
                 }
             }
@@ -150,6 +150,8 @@ namespace Lordario.Protocal.Headset
 
                 this.log.Info("OTAUpgradeIsCsrValidDoneReq");
                 DataFrame responseFrame = Proxy.SendOTAMessage(request);
+                if (responseFrame == null)
+                    return false;
                 byte[] payload = responseFrame.Payload;
                 if (responseFrame.Command == 0x8642 && payload.First() == 0x00)
                     return true;
@@ -181,6 +183,8 @@ namespace Lordario.Protocal.Headset
 
                 this.log.Info("OTATransferCompleteRes");
                 DataFrame responseFrame = Proxy.SendOTAMessage(request);
+                if (responseFrame == null)
+                    return false;
                 byte[] payload = responseFrame.Payload;
                 if (responseFrame.Command == 0x8642 && payload.First() == 0x00)
                     return true;

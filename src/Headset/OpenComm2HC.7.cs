@@ -19,6 +19,10 @@ namespace Lordario.Protocal.Headset
                 DataFrame cmd_data = new DataFrame(0xFF, 0x01, 0x00, (byte)bytePayload.Length, 0x0A, 0x0642, bytePayload);
                 log.Info("OTAUpgradeInProgressRes");
                 DataFrame response = Proxy.SendOTAMessage(cmd_data);
+                if (response == null)
+                {
+                    return false;
+                }
                 byte[] payload = response.Payload;
 
                 // Success needs the reply command to be the request 0x0642 with its high bit set
@@ -38,7 +42,10 @@ namespace Lordario.Protocal.Headset
                 DataFrame cmd_data = new DataFrame(0xFF, 0x01, 0x00, (byte)bytePayload.Length, 0x0A, 0x0642, bytePayload);
                 log.Info("OTAUpgradeCommitCfm"); ;
                 DataFrame response = Proxy.SendOTAMessage(cmd_data);
-
+                if (response == null)
+                {
+                    return false;
+                }
                 byte[] payload = response.Payload;
                 return response.Command == 0x8642 && payload[0] == 0x00;
             }
@@ -126,7 +133,7 @@ namespace Lordario.Protocal.Headset
             }
             catch (Exception)
             {
-
+                return false;
             }
             return true;
         }

@@ -471,7 +471,11 @@ namespace Lordario.Protocal.Headset
 						bool flag4 = num == 0;
 						if (flag4)
 						{
-							this.HistoryPairHeadsets.Find((HistoryPairDevice item) => item.MacByte.SequenceEqual(this._disConnectMac)).Status = false;
+							HistoryPairDevice historyPairDevice = this.HistoryPairHeadsets.Find((HistoryPairDevice item) => item.MacByte.SequenceEqual(this._disConnectMac));
+							if (historyPairDevice != null)
+							{
+								historyPairDevice.Status = false;
+							}
 							this.OnHeadsetEvent(new HeadsetEventData
 							{
 								EventEnum = HeadsetEventEnum.REFRESH

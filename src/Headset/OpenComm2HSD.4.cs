@@ -31,6 +31,9 @@ namespace Lordario.Protocal.Headset
                     throw new ArgumentOutOfRangeException("请求的字节数必须大于0");
                 }
                 var hash = _fileBytes.GetHashCode();
+                // The offset is added before the end check, so the remaining length below is
+                // measured from the new position.
+                currentIndex += offset;
                 // When the request reaches or passes the bytes left after currentIndex, this is
                 // the last chunk and requestCount is trimmed to what remains. Example: length
                 // 1000, currentIndex 900, request 250 gives 100 and isEndData true.
@@ -39,9 +42,6 @@ namespace Lordario.Protocal.Headset
                 int needTranSmitDataLocalSplitSize = (int)requestCount;
                 bool IsCsrValidDone = true;
                 int i = 0;
-                // The offset is added after the end check, so the remaining length above is
-                // measured from the old position.
-                currentIndex += offset;
                 while ((needTranSmitDataLocalSplitSize > 0) && Proxy.IsOTAStart)
                 {
                     int readSize = Math.Min(maxTranportDataSize, (int)needTranSmitDataLocalSplitSize);
@@ -68,9 +68,8 @@ namespace Lordario.Protocal.Headset
                     // The length byte counts the payload plus the end flag byte, so readSize must
                     // stay at or below 254 to fit in a byte.
                     bytes[2] = (byte)(readSize + 1);
-                    // Flag 1 marks every packet of the final request, not only the very last
-                    // packet.
-                    bytes[3] = (byte)(isEndData ? 1 : 0);
+                    // Flag 1 marks only the packet that reaches the end of the file.
+                    bytes[3] = (byte)(isEndData && needTranSmitDataLocalSplitSize == 0 ? 1 : 0);
 
                     Array.Copy(bytesToSend, 0, bytes, 4, bytesToSend.Length);
                     DataFrame df = new DataFrame(0xFF, 0x01, 0x00, (byte)bytes.Length, 0x0A, 0x0642, bytes);
@@ -112,7 +111,7 @@ namespace Lordario.Protocal.Headset
                     if (Proxy.IsOTATransportReadError)
                     {
                         log.Error($"IsOTATransportReadError");
-
+                        IsCsrValidDone = false;
                         break;
                     }
                     hidStream.Close();
@@ -142,12 +141,14 @@ namespace Lordario.Protocal.Headset
                     return;
                 }
                 // The checksum request is sent only after the chunk that reaches the end of the
-                // file. Its result is not checked here.
+                // file; a rejected check fails the upgrade.
                 if (isEndData)
                 {
                     //CSR校验 
-                    OTAUpgradeIsCsrValidDoneReq();
-
+                    if (!OTAUpgradeIsCsrValidDoneReq())
+                    {
+                        StopUpgrade(new UpgradeProgressEventParam(UpgradeErrorCode.FAILED, 0, this.Name));
+                    }
                 }
 
             }
@@ -174,7 +175,10 @@ namespace Lordario.Protocal.Headset
                
                 log.Info($"OTAUpgradeIsCsrValidDoneReq");
                 DataFrame asr = Proxy.SendOTAMessage(df);
-
+                if (asr == null)
+                {
+                    return false;
+                }
                 var downData = asr.Payload;
                 // Success needs response command 0x8642 with a zero status in the first payload
                 // byte.

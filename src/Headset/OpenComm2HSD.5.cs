@@ -30,6 +30,10 @@ namespace Lordario.Protocal.Headset
                 DataFrame req = new DataFrame(0xFF, 0x01, 0x00, (byte)payload.Length, 0x000A, 0x0642, payload);
                 log.Info("OTATransferCompleteRes");
                 DataFrame res = Proxy.SendOTAMessage(req);
+                if (res == null)
+                {
+                    return false;
+                }
                 byte[] resPayload = res.Payload;
                 // Success needs the reply command to be the request command 0x0642 with its top
                 // bit set (0x8642) and a first payload byte of zero.
@@ -52,6 +56,10 @@ namespace Lordario.Protocal.Headset
                 DataFrame req = new DataFrame(0xFF, 0x01, 0x00, (byte)payload.Length, 0x000A, 0x0642, payload);
                 log.Info("OTAUpgradeInProgressRes");
                 DataFrame res = Proxy.SendOTAMessage(req);
+                if (res == null)
+                {
+                    return false;
+                }
                 byte[] resPayload = res.Payload;
                 return res.Command == 0x8642 && resPayload[0] == 0x00;
             }
@@ -68,6 +76,10 @@ namespace Lordario.Protocal.Headset
                 DataFrame req = new DataFrame(0xFF, 0x01, 0x00, (byte)payload.Length, 0x000A, 0x0642, payload);
                 log.Info("OTAUpgradeCommitCfm");
                 DataFrame res = Proxy.SendOTAMessage(req);
+                if (res == null)
+                {
+                    return false;
+                }
                 byte[] resPayload = res.Payload;
                 return res.Command == 0x8642 && resPayload[0] == 0x00;
             }
@@ -205,8 +217,8 @@ namespace Lordario.Protocal.Headset
                 Thread.Sleep(500);
             }
 
-            // Also reached when all 3 attempts got no reply or threw.
-            return true;
+            // Reached when all 3 attempts got no reply or threw.
+            return false;
         }
 
         /// <summary>
@@ -238,9 +250,8 @@ namespace Lordario.Protocal.Headset
         }
 
         /// <summary>
-        /// Sends the sync request carrying the update file's checksum; false only when the checksum
-        /// is absent or the reply is not a success, true when Proxy is null or an exception is
-        /// caught.
+        /// Sends the sync request carrying the update file's checksum; false when the checksum is
+        /// absent, no success reply comes or an exception is caught, true when Proxy is null.
         /// </summary>
         public bool OTAUpgradeSyncReq()
 	    {
@@ -267,6 +278,7 @@ namespace Lordario.Protocal.Headset
 			catch (Exception ex)
 			{
 				log.Error(ex.Message);
+				return false;
 			}
             }
             return true;
@@ -280,26 +292,30 @@ namespace Lordario.Protocal.Headset
 				DataFrame frame = new DataFrame(0xff, 0x01, 0x00, (byte)(head.Length), 0x0A, 0x0642, head);
 					log.Info("OTAUpgradeStartReq");
                 var receive = (DataFrame)(Proxy.SendOTAMessage(frame));
+                if (receive == null)
+                {
+                    return false;
+                }
 				var payload = receive.Payload;
                 return receive.Command == 0x8642 && payload[0] == 0x00;
             }
             return true;
 		}
 
-		/// <summary>
-		/// Progress is set to 2 and sent before the null check on Proxy, so a null Proxy throws
-		/// here rather than returning true.
-		/// </summary>
 		public bool OTAUpgradeStartDataReq()
 		{
-            OTAProgress = 2;
-                    Proxy.SendOTAProgress(new UpgradeProgressEventParam(UpgradeErrorCode.IN_PROGRESS, 2, this.Name));
 			if (Proxy != null)
 			{
+            OTAProgress = 2;
+                    Proxy.SendOTAProgress(new UpgradeProgressEventParam(UpgradeErrorCode.IN_PROGRESS, 2, this.Name));
 				var head = new byte[] { 0x15, 0x00, 0x00 };
 				DataFrame frame = new DataFrame(0xff, 0x01, 0x00, (byte)(head.Length), 0x0A, 0x0642, head);
 				log.Info("OTAUpgradeStartDataReq");
                 var receive = (DataFrame)(Proxy.SendOTAMessage(frame));
+                if (receive == null)
+                {
+                    return false;
+                }
                     var payload = receive.Payload;
                 return receive.Command == 0x8642 && payload[0] == 0x00;
 			}

@@ -39,14 +39,14 @@ namespace Lordario.Protocal.Headset
                     return command == 0x8642 && payload[0] == 0x00;
                 }
 
-                // With no proxy, and also after any exception, the method reports true.
+                // With no proxy the method reports true; after any exception, false.
                 return true;
             }
             catch (Exception)
             {
             }
 
-            return true;
+            return false;
         }
 
         /** [UPGRADE OTA处理，升级共通处理] 【协议完成】

@@ -91,9 +91,9 @@ namespace Lordario.Protocal.Headset
                     eventSignal.Set();
                 };
                 Proxy.writeQueue.Enqueue(taskProtocolData);
-                // Blocks the calling thread without a time limit until the handler calls Set; the
-                // handler sets it on every path, including a null or empty reply.
-                eventSignal.WaitOne();
+                // Blocks the calling thread until the handler calls Set, for at most 8 s, the
+                // request's own timeout, in case the reply is lost or cannot be read.
+                eventSignal.WaitOne(System.TimeSpan.FromSeconds(8));
             }
             return result;
         }

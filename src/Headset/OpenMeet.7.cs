@@ -121,12 +121,14 @@ namespace Lordario.Protocal.Headset
                     {
                         UpgradeProgressEventParam upgradeEvtParam = new UpgradeProgressEventParam(UpgradeErrorCode.FAILED, 0, Name);
                         UpgradeFail(upgradeEvtParam);
+                        return;
                     }
                     _fileByte = fileByte;
                     if (!StartUpgradePre())
                     {
                         UpgradeProgressEventParam param = new UpgradeProgressEventParam(UpgradeErrorCode.DONGLE_DISCONNECTED, 100, Name);
                         UpgradeFail(param);
+                        return;
                     }
                     using (MD5 md = MD5.Create())
                     {
@@ -144,6 +146,7 @@ namespace Lordario.Protocal.Headset
                     {
                         UpgradeProgressEventParam param2 = new UpgradeProgressEventParam(UpgradeErrorCode.FAILED, 0, Name);
                         UpgradeFail(param2);
+                        return;
                     }
                     if (!OTAUpgradeSyncReq())
                     {

@@ -19,6 +19,8 @@ namespace Lordario.Protocal.Headset
                 DataFrame OTAUpgradeStartReqData = new DataFrame(0xff, 0x04, 0x00, (byte)payload.Length, 0x1d, 0x0c02, payload);
                 log.Info($"OTAUpgradeStartReq");
                 DataFrame reader = Proxy.SendOTAMessage(OTAUpgradeStartReqData);
+                if (reader == null)
+                    return false;
                 byte[] data = reader.Payload;
                 return (reader.Command == 0x0d02 && data[0] == 0x00);
             }
@@ -34,6 +36,8 @@ namespace Lordario.Protocal.Headset
                 DataFrame OTAUpgradeStartDataReqData = new DataFrame(0xff, 0x04, 0x00, (byte)payload.Length, 0x1d, 0x0c02, payload);
                 log.Info($"OTAUpgradeStartDataReq");
                 DataFrame reader = Proxy.SendOTAMessage(OTAUpgradeStartDataReqData);
+                if (reader == null)
+                    return false;
                 byte[] data = reader.Payload;
                 return (reader.Command == 0x0d02 && data[0] == 0x00);
             }
