@@ -189,6 +189,11 @@ public abstract class StubHeadset
                 RequestData(dongle, v3);
                 break;
             case 0x04:
+                // Data after the chunk flagged last is not part of the image.
+                if (_lastChunk)
+                {
+                    break;
+                }
                 int length = (v3 ? payload[1] << 8 | payload[2] : payload[2]) - 1;
                 _image.AddRange(payload.Skip(4).Take(length).Select(b => CorruptOtaData ? (byte)~b : b));
                 _lastChunk |= payload[3] == 1;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
 using System.Threading.Tasks;
 using Lordario.Protocal.Entities;
 using Lordario.Protocal.Interface;
@@ -168,6 +169,68 @@ public class UpgradeTests : IDisposable
         Assert.Equal(DeviceUpgradeStageEnum.ERROR, _controller.DeviceUpgradeStage);
     }
 
+    public static IEnumerable<object[]> HeadsetsWithTheirOwnUpgradeSteps()
+    {
+        string[] v2Steps = { "OTAUpgradeStartReq", "OTAUpgradeStartDataReq", "OTATransferCompleteRes", "OTAUpgradeInProgressRes", "OTAUpgradeCommitCfm", "OTAUpgradeIsCsrValidDoneReq" };
+        return new[]
+        {
+            new object[] { StubReportHeadset.OpenMeet(NewMac()), new[] { "OTAUpgradeStartReq", "OTAUpgradeStartDataReq" } },
+            new object[] { StubReportHeadset.OpenComm2HC(NewMac()), v2Steps },
+            new object[] { new StubOpenComm2HSD(NewMac()), v2Steps },
+        };
+    }
+
+    /// <summary>
+    /// The dongles hand the headsets' own upgrade requests on and return no reply.
+    /// </summary>
+    [Theory]
+    [MemberData(nameof(HeadsetsWithTheirOwnUpgradeSteps))]
+    public void AHeadsetsOwnUpgradeStepReportsFalseWhenNoReplyComes(StubHeadset stub, string[] steps)
+    {
+        IHeadset headset = ConnectAndWait(_world.PlugLoop120(), stub);
+        ((IDongle)headset.Proxy).FileMd5 = new byte[4];
+
+        Assert.All(steps, step => Assert.False((bool)headset.GetType().GetMethod(step).Invoke(headset, null), step));
+    }
+
+    public static IEnumerable<object[]> HeadsetsWithTheirOwnStartUpgrade() => new[]
+    {
+        new object[] { StubReportHeadset.OpenMeet(NewMac()) },
+        new object[] { StubReportHeadset.OpenComm2HC(NewMac()) },
+    };
+
+    [Theory]
+    [MemberData(nameof(HeadsetsWithTheirOwnStartUpgrade))]
+    public void AHeadsetsOwnStartUpgradeOutsideOtaModeStopsAtTheFailure(StubHeadset stub)
+    {
+        dynamic headset = ConnectAndWait(_world.PlugLoop120(), stub);
+
+        headset.StartUpgrade(Image(1000));
+        Thread.Sleep(3500);
+
+        // Going on would have set the image's MD5 and progress 2.
+        Assert.Equal((null, 0), (((IDongle)headset.Proxy).FileMd5, (int)headset.OTAProgress));
+    }
+
+    [Fact]
+    public void AV2DataRequestWithAnOffsetIsMeasuredFromTheShiftedPosition()
+    {
+        IHeadset headset = ConnectAndWait(_world.PlugLoop120(), StubReportHeadset.OpenComm2HC(NewMac()));
+        var service = new OTAProtocolSppV2();
+        service.SetProxy(headset.Proxy);
+        _controller.IsHeadsetStartUpgrade = true;
+        try
+        {
+            // All 1000 bytes asked for, 100 of them skipped: the 900 left go out and end the image.
+            Task<bool> window = Task.Run(() => service.UpgradeData(Image(1000), 1000, 100, null));
+            Assert.True(window.Wait(TimeSpan.FromSeconds(10)) && window.Result);
+        }
+        finally
+        {
+            _controller.IsHeadsetStartUpgrade = false;
+        }
+    }
+
     [DllImport("HidDfu")]
     private static extern int hidDfuStubWrittenImage(byte[] image, int capacity);
 
@@ -178,10 +241,20 @@ public class UpgradeTests : IDisposable
         IDongle dongle = DongleOf(stub);
         byte[] image = Image(10000);
         _controller.UpgradeFileData = image;
+        var pinnedWhileInProgress = new List<bool>();
+        EventHandler<UpgradeProgressEventParam> checkPinned = (sender, e) =>
+        {
+            if (e.ErrorCode == UpgradeErrorCode.IN_PROGRESS) pinnedWhileInProgress.Add(_controller.GCHandle.IsAllocated);
+        };
+        _controller.UpgradeProgressEvent += checkPinned;
 
         Assert.True(_controller.StartUpgrade(dongle, null));
 
         Assert.Equal(UpgradeErrorCode.SUCCESS, WaitForEnd(20).ErrorCode);
+        _controller.UpgradeProgressEvent -= checkPinned;
+        // The library reads the image through a pointer until it is done, so it stays pinned.
+        Assert.Equal(new[] { true, true }, pinnedWhileInProgress);
+        Assert.False(_controller.GCHandle.IsAllocated);
         // The library writes 4096 bytes a poll: 40 % then 81 %, shown as floor(v / 2) + 10.
         Assert.Equal(new[] { (UpgradeErrorCode.IN_PROGRESS, 30), (UpgradeErrorCode.IN_PROGRESS, 50), (UpgradeErrorCode.SUCCESS, 100) },
             Progress().Select(p => (p.ErrorCode, p.UpgradeProgress)));

@@ -196,6 +196,7 @@ namespace Lordario.Protocal.OTA
         [HandleProcessCorruptedStateExceptions]
         private async void UpgradeDongle(IDongle dongle)
         {
+            bool isTransferAccepted = false;
             try
             {               
                 // Each step rechecks that the dongle is still enumerated. A vanished dongle is
@@ -239,6 +240,7 @@ namespace Lordario.Protocal.OTA
 
                 if (errorCode == 0)
                 {
+                    isTransferAccepted = true;
                     IsDongleStartUpgrade = true;
 
                     //检测dongle升级进度
@@ -268,8 +270,9 @@ namespace Lordario.Protocal.OTA
             }
             finally
             {
-                //确保正常释放内存
-                if (GCHandle.IsAllocated)
+                //确保正常释放内存: an accepted transfer keeps the image pinned while the DFU
+                //library reads it; MonitorUpgradeProgress or StopUpgradeDongle frees it then.
+                if (GCHandle.IsAllocated && !isTransferAccepted)
                 {
                     GCHandle.Free();
                 }
@@ -528,13 +531,14 @@ namespace Lordario.Protocal.OTA
                         return;
                     }
 
-                    // If the headset is gone after the handshake, the task returns with no event
-                    // and the flag is left set.
+                    // If the headset is gone after the handshake, the upgrade stops and reports
+                    // DONGLE_DISCONNECTED.
                     var headsetLocal = Connector.Instance.GetHeadset(headset.Mac);
 
                     //已断开连接到耳机升级不会继续
                     if (!headsetLocal.Success || headsetLocal.Data == null)
                     {
+                        StopHeadsetUpgrade(new UpgradeProgressEventParam(UpgradeErrorCode.DONGLE_DISCONNECTED, 0, headset.Name));
                         return;
                     }
 
@@ -702,8 +706,12 @@ namespace Lordario.Protocal.OTA
                         }
                     }
 
-                    // This cleanup runs whether or not COMMIT_IND arrived in time, and no failure
-                    // event is published if it did not.
+                    // This cleanup runs whether or not COMMIT_IND arrived in time; if it did not,
+                    // RESTART_TIMEOUT is published first.
+                    if (DeviceUpgradeStage != DeviceUpgradeStageEnum.COMMIT_IND && IsHeadsetStartUpgrade)
+                    {
+                        PublisUpgradeProgress(UpgradeErrorCode.RESTART_TIMEOUT, 99, headset.Name);
+                    }
                     Stopwatch.Stop();
                     dongle.ExitOTAMode(headset.MacByte);
                     if (DeviceType == DeviceTypeEnum.VA || DeviceType == DeviceTypeEnum.HC)

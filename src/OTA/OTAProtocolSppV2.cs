@@ -90,7 +90,9 @@ namespace Lordario.Protocal.OTA
         /// </summary>
         public bool UpgradeData(byte[] upgradeFileData, int upgradeByteLength, int offset, EventHandler<UpgradeProgressEventParam> upgradeProgressEvent)
         {
-            // isEnd is decided against the cursor before offset is added. Example: a 1000-byte
+            //当前索引自增
+            currentIndex = currentIndex + offset;
+            // isEnd is decided against the cursor after offset is added. Example: a 1000-byte
             // file, cursor at 800 and a 300-byte request gives 300 >= 200, so isEnd is true and
             // the window shrinks to 200 bytes.
             bool isEnd = upgradeByteLength >= upgradeFileData.Length - currentIndex;
@@ -100,8 +102,6 @@ namespace Lordario.Protocal.OTA
                 upgradeByteLength = isEnd ? upgradeFileData.Length - currentIndex : upgradeByteLength;
                 //剩余数据
                 int leaveLength = upgradeByteLength;
-                //当前索引自增
-                currentIndex = currentIndex + offset;
 
                 // Sending stops as soon as the controller reports the headset is no longer
                 // upgrading. Any unsent part of the window is dropped, but the cursor has already
@@ -135,8 +135,8 @@ namespace Lordario.Protocal.OTA
                     // The length counts the chunk plus the end-flag byte and must fit in one byte.
                     // A 230-byte chunk gives 231.
                     payload[2] = (byte)(transData.Length + 1);
-                    // Every chunk in the final window carries the end flag, not only the last one.
-                    payload[3] = (byte)(isEnd ? 1 : 0);
+                    // Only the chunk that reaches the end of the file carries the end flag.
+                    payload[3] = (byte)(isEnd && leaveLength == 0 ? 1 : 0);
 
                     Array.Copy(transData, 0, payload, 4, transData.Length);
 
@@ -157,7 +157,9 @@ namespace Lordario.Protocal.OTA
             }
             catch (Exception e)
             {
+                // A window that failed is not the end of the transfer.
                 log.Error(e.Message);
+                isEnd = false;
             }
 
             return isEnd;
