@@ -25,16 +25,9 @@ public class StubLoop110 : StubDongle
     /// </summary>
     public int[] Version { get; set; } = { 12, 3 };
 
-    /// <summary>
-    /// ProtocolData110 bytes with tag2 in two bytes (ProtocolData110.ToBytes writes its low byte
-    /// only) and the CRC over the finished message.
-    /// </summary>
     internal static byte[] Encode(byte reportId, int tag1, int tag2, byte[] value)
     {
-        byte[] bytes = new ProtocolData110(reportId, (ushort)tag1, (ushort)tag2, value).ToBytes();
-        bytes[38 + (value?.Length ?? 0)] = (byte)(tag2 >> 8);
-        BitConverter.GetBytes(CRC16.CalculateCRC(bytes.Skip(13).ToArray())).CopyTo(bytes, 11);
-        return bytes;
+        return new ProtocolData110(reportId, (ushort)tag1, (ushort)tag2, value).ToBytes();
     }
 
     protected override void Handle(byte[] report)

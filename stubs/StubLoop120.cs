@@ -37,16 +37,9 @@ public class StubLoop120 : StubDongle
     /// </summary>
     public int ModelQueries { get; private set; }
 
-    /// <summary>
-    /// ProtocolData bytes with the two length fields whole (ProtocolData.ToBytes keeps their low
-    /// bytes only).
-    /// </summary>
     internal static byte[] Encode(byte reportId, int tag1, int tag2, byte[] value)
     {
-        byte[] bytes = new ProtocolData(reportId, (ushort)tag1, (ushort)tag2, value).ToBytes();
-        BitConverter.GetBytes((ushort)(bytes.Length - 9)).CopyTo(bytes, 3);
-        BitConverter.GetBytes((ushort)(bytes.Length - 13)).CopyTo(bytes, 9);
-        return bytes;
+        return new ProtocolData(reportId, (ushort)tag1, (ushort)tag2, value).ToBytes();
     }
 
     protected override void Handle(byte[] report)

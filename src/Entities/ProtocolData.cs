@@ -111,9 +111,9 @@ public class ProtocolData
             byte[] message = GetPayload(Tag1, Tag2, Value);
             // The CRC covers only the message, not the header, and is written low byte first.
             byte[] checkSum = BitConverter.GetBytes(CRC16.CalculateCRC(message));
-            // The length bytes keep only the low 8 bits, with the high byte fixed at zero. A
-            // 40-byte message gives total 44 (0x2C) and payload length 40.
-            byte[] head = new byte[] { 0xA5, 0x5A, (byte)(message.Length + 4), 0x00, 0x01, 0x01, 0x00, 0x00, (byte)message.Length, 0x00 };
+            // The lengths are written low byte first, as FromBytes reads them. A 40-byte message
+            // gives total 44 (0x2C) and payload length 40.
+            byte[] head = new byte[] { 0xA5, 0x5A, (byte)(message.Length + 4), (byte)((message.Length + 4) >> 8), 0x01, 0x01, 0x00, 0x00, (byte)message.Length, (byte)(message.Length >> 8) };
             return HidDataUtil.ConcatArrays([reportId, head, checkSum, message]);
         }
 

@@ -131,8 +131,8 @@ namespace Lordario.Protocal.Entities
             byte[] reportId = [this.ReportId];
             byte[] message = GetPayload(Tag1, Tag2, Value);
             byte[] checkSum = BitConverter.GetBytes(CRC16.CalculateCRC(message));
-            // Same header as ProtocolData, with lengths stored as single low bytes.
-            byte[] head = new byte[] { 0xA5, 0x5A, (byte)(message.Length + 4), 0x00, 0x01, 0x01, 0x00, 0x00, (byte)message.Length, 0x00 };
+            // Same header as ProtocolData, with the lengths stored low byte first.
+            byte[] head = new byte[] { 0xA5, 0x5A, (byte)(message.Length + 4), (byte)((message.Length + 4) >> 8), 0x01, 0x01, 0x00, 0x00, (byte)message.Length, (byte)(message.Length >> 8) };
             return HidDataUtil.ConcatArrays([reportId, head, checkSum, message]);
         }
 
@@ -149,19 +149,19 @@ namespace Lordario.Protocal.Entities
             byte[] array3 = [0x03, 0x00, 0x00, 0x00, 0x02, 0x00, 0x00, 0x00, 0x02, 0x00];
             byte[] array4 = [0x02, 0x00, 0x00, 0x00, 0x02, 0x00, 0x00, 0x00, 0x02, 0x00];
 
-            // Only the low byte of each tag is written, although FromBytes reads two bytes back;
-            // the second byte stays zero.
+            // Each tag is written in two bytes, low byte first, as FromBytes reads it back.
             array3[8] = (byte)tag2;
+            array3[9] = (byte)(tag2 >> 8);
             array4[8] = (byte)tag1;
+            array4[9] = (byte)(tag1 >> 8);
             if (writeData != null && writeData.Length != 0)
             {
                 int length = writeData.Length;
-                // Only the low byte of the 4-byte length field is set.
-                array2[4] = (byte)length;
+                Array.Copy(BitConverter.GetBytes(length), 0, array2, 4, 4);
                 array2 = HidDataUtil.ConcatArrays(array2, writeData);
                 // Covers everything after this TLV: 5 data bytes give 13 + 10 + 10 = 33, in a
                 // 41-byte message.
-                array1[4] = (byte)(array2.Length + array4.Length + array3.Length);
+                Array.Copy(BitConverter.GetBytes(array2.Length + array4.Length + array3.Length), 0, array1, 4, 4);
             }
 
             return HidDataUtil.ConcatArrays(array1, array2, array3, array4);

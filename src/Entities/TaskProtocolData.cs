@@ -17,6 +17,8 @@ namespace Lordario.Protocal.Entities
         private Config.ProtocalLogger log = Config.ProtocalLogger.Instance;
         private System.Timers.Timer _timer = new System.Timers.Timer();
         private IDongle _dongle;
+        // The timeout fires on a pool thread and replies arrive on the listener's.
+        private readonly object _timerLock = new object();
         public bool IsFinish = false;
 
         public event EventHandler<List<byte[]>> ResponseReceivedEvent;
@@ -32,10 +34,8 @@ namespace Lordario.Protocal.Entities
             try
             {
                 this._dongle = dongle;
-                // The command is written before the timer is armed, so a write that throws leaves
-                // no timer and the task never times out.
-                dongle.WriteData(this.WriteData);
-
+                // The timer is armed before the command is written, so a write that throws still
+                // ends in a timeout.
                 if (_timer == null)
                 {
                     _timer = new System.Timers.Timer();
@@ -47,6 +47,8 @@ namespace Lordario.Protocal.Entities
                 _timer.AutoReset = false;
                 _timer.Interval = 8000;//ms
                 _timer.Start();
+
+                dongle.WriteData(this.WriteData);
             }
             catch (Exception)
             {
@@ -58,6 +60,7 @@ namespace Lordario.Protocal.Entities
         {
             // Guards against acting twice when a reply and the timeout race; only the first one to
             // set IsFinish takes effect.
+            lock (_timerLock)
             if (!IsFinish)
             {
                 _dongle.TimeOutDeleteQueueData(this);
@@ -91,8 +94,11 @@ namespace Lordario.Protocal.Entities
 
         public void OnResponse(byte[] Data)
         {
-            this.StopTimer();
-            this.IsFinish = true;
+            lock (_timerLock)
+            {
+                this.StopTimer();
+                this.IsFinish = true;
+            }
           
             // The final part is added after earlier parts, so the list stays in arrival order.
             this.ReadData.Add(Data);
@@ -103,6 +109,7 @@ namespace Lordario.Protocal.Entities
 
         private void StopTimer()
         {
+            lock (_timerLock)
             if (_timer != null)
             {
                 // Unsubscribing before Dispose keeps an already queued Elapsed from the old timer
@@ -132,8 +139,11 @@ namespace Lordario.Protocal.Entities
         /// </summary>
         public void OnResponseSameTask()
         {
-            this.StopTimer();
-            this.IsFinish = true;
+            lock (_timerLock)
+            {
+                this.StopTimer();
+                this.IsFinish = true;
+            }
             //抛出响应事件
             ResponseReceivedEvent?.Invoke(this, this.ReadData);
         }
