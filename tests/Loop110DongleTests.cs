@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Lordario.Protocal.Enum;
 using Lordario.Protocal.Headset;
 using Lordario.Protocal.Interface;
@@ -75,7 +76,12 @@ public class Loop110DongleTests : IDisposable
     {
         StubLoop110 stub = _world.PlugLoop110();
         stub.WorkMode = 3;
+        IDongle dongle = DongleOf(stub);
 
-        Assert.Equal(EnumDongleWorkMode.CALL, DongleOf(stub).GetWorkMode());
+        Assert.Equal(EnumDongleWorkMode.CALL, dongle.GetWorkMode());
+
+        // A dongle pulled out gives no reply, and the call still returns.
+        _world.List.Unplug(stub);
+        Assert.True(Task.Run(dongle.GetWorkMode).Wait(TimeSpan.FromSeconds(15)));
     }
 }

@@ -73,7 +73,7 @@ namespace Lordario.Protocal.Dongle
         /// <param name="hidDevice"></param>
         public Loop110(HidDevice hidDevice)
         {
-            // NotifyUsb opens _hidStream and runs the read loop, and the write loop is started
+            // NotifyUsb opens its own stream and runs the read loop, and the write loop is started
             // before InitProp enqueues commands. The 50 ms sleep gives both tasks time to start
             // first.
             _hidDevice = hidDevice;
@@ -136,7 +136,9 @@ namespace Lordario.Protocal.Dongle
                     {
                         // If a matching command is already waiting, the new one is parked in
                         // sameWriteList and not written. One device round trip then answers both
-                        // of them.
+                        // of them. The check and the parking hold lockSameWrite, so the listener's
+                        // answer pass runs wholly before or after them.
+                        lock (lockSameWrite)
                         if (CheckIsExistWaitingWriteData(taskProtocolData))
                         {
                             TaskProtocolData dequeueItem;
@@ -667,6 +669,11 @@ namespace Lordario.Protocal.Dongle
                     else
                     {
                         HistoryPairDevice pairHeadset = HistoryPairHeadsets.FirstOrDefault(headset => headset.Status);
+                        // A headset that dropped meanwhile leaves no entry to connect to.
+                        if (pairHeadset == null)
+                        {
+                            break;
+                        }
                         ConnectHeadsetSsp(pairHeadset.MacByte);
                         await Task.Delay(2000);
                     }
@@ -776,8 +783,8 @@ namespace Lordario.Protocal.Dongle
                     {
                         log.Info(methodName + " writeData:" + BitConverter.ToString(data).Replace("-", ""));
                     }
-                    // Normally _hidStream was set by TryOpen in NotifyUsb. It is opened here only
-                    // if that has not happened yet.
+                    // _hidStream is used for writes only and opened on the first write; the
+                    // listener reads from a stream of its own.
                     if (null == _hidStream)
                     {
                         _hidStream = _hidDevice.Open();
@@ -852,18 +859,18 @@ namespace Lordario.Protocal.Dongle
         {
             var reportDescriptor = _hidDevice.GetReportDescriptor();
 
-            if (_hidDevice.TryOpen(out _hidStream))
+            if (_hidDevice.TryOpen(out HidStream hidStream))
             {
                 // An infinite timeout means reads block until data arrives. This stream is
                 // disposed when the loop below ends, which happens only when the receiver stops.
-                _hidStream.ReadTimeout = -1;
-                using (_hidStream)
+                hidStream.ReadTimeout = -1;
+                using (hidStream)
                 {
                     var buffer = new byte[_hidDevice.GetMaxInputReportLength()];
 
                     var inputReceiver = reportDescriptor.CreateHidDeviceInputReceiver();
 
-                    inputReceiver.Start(_hidStream);
+                    inputReceiver.Start(hidStream);
 
                     var lastMessageTicks = Environment.TickCount;
 
@@ -1078,7 +1085,7 @@ namespace Lordario.Protocal.Dongle
             }
             catch (Exception e)
             {
-                
+                log.Error("Loop110 DealReadProtocolData Error: " + e.Message);
             }
         }
 
@@ -1261,9 +1268,9 @@ namespace Lordario.Protocal.Dongle
                 eventSignal.Set();
             };
             writeQueue.Enqueue(taskProtocolData);
-            // There is no timeout here, so this blocks forever if no reply comes. It must not be
-            // called from the NotifyUsb thread.
-            eventSignal.WaitOne();
+            // Waits up to 8 s, the request's own timeout, so a lost reply does not block forever.
+            // It must not be called from the NotifyUsb thread.
+            eventSignal.WaitOne(TimeSpan.FromSeconds(8));
             return WorkMode;
         }
 
@@ -1283,7 +1290,8 @@ namespace Lordario.Protocal.Dongle
         private HidStream _otaHidStream;
         /// <summary>
         /// This opens a separate stream for each transfer, writes one report, does one blocking
-        /// read of 512 bytes and then closes. The reply is discarded.
+        /// read of 512 bytes and then closes, also when the write or read throws. The reply is
+        /// discarded.
         /// </summary>
         public override void OTATransferData(DataFrame dataFrame)
         {
@@ -1291,12 +1299,18 @@ namespace Lordario.Protocal.Dongle
             {
                 _otaHidStream = _hidDevice.Open();
             }
-            byte[] writeData = HidDataUtil.GetSspWriteData((byte)0x10, dataFrame);
-            _otaHidStream.Write(writeData);
-            var resposeData = new byte[512];
-            _otaHidStream.Read(resposeData);
-            _otaHidStream.Close();
-            _otaHidStream = null;
+            try
+            {
+                byte[] writeData = HidDataUtil.GetSspWriteData((byte)0x10, dataFrame);
+                _otaHidStream.Write(writeData);
+                var resposeData = new byte[512];
+                _otaHidStream.Read(resposeData);
+            }
+            finally
+            {
+                _otaHidStream.Close();
+                _otaHidStream = null;
+            }
         }
 
         /// <summary>

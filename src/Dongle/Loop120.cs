@@ -154,7 +154,9 @@ namespace Lordario.Protocal.Dongle
 
                     // If an identical request is still awaiting its reply, this one is not sent.
                     // It is parked in sameWriteList and later gets a copy of that reply in
-                    // DeleteSameWriteData.
+                    // DeleteSameWriteData. The check and the parking hold lockSameWrite, so the
+                    // listener's answer pass runs wholly before or after them.
+                    lock (lockSameWrite)
                     if (CheckIsExistWaitingWriteData(task))
                     {
                         writeQueue.TryDequeue(out TaskProtocolData task1);
@@ -319,7 +321,7 @@ namespace Lordario.Protocal.Dongle
 
         /// <summary>
         /// The payload is the 6-byte MAC followed by the low two bytes of uuid. Blocks the caller
-        /// until the response handler runs; nothing here limits the wait.
+        /// until the response handler runs, for at most 8 s, the request's own timeout.
         /// </summary>
         public override bool ConnectHeadsetSsp(byte[] mac,Int32 uuid)
         {
@@ -344,7 +346,7 @@ namespace Lordario.Protocal.Dongle
                 eventSignal.Set();
             };
             writeQueue.Enqueue(task);
-            eventSignal.WaitOne();
+            eventSignal.WaitOne(TimeSpan.FromSeconds(8));
             return true;
         }
         public override bool DisConnectHeadsetSpp(byte[] mac,Int32 uuid)
@@ -365,7 +367,8 @@ namespace Lordario.Protocal.Dongle
         
         /// <summary>
         /// Unlike the connect request, this sends all four bytes of uuid. Value[2] == 1 means
-        /// connected, and the reply also updates IsSppConnected. Blocks until the reply is handled.
+        /// connected, and the reply also updates IsSppConnected. Blocks until the reply is handled,
+        /// for at most 8 s.
         /// </summary>
         public override bool GetHeadsetSppStaus(Int32 uuid)
         {
@@ -395,7 +398,7 @@ namespace Lordario.Protocal.Dongle
                 eventSignal.Set();
             };
             writeQueue.Enqueue(task);
-            eventSignal.WaitOne();
+            eventSignal.WaitOne(TimeSpan.FromSeconds(8));
             return sppStatus;
         }
         
@@ -471,7 +474,7 @@ namespace Lordario.Protocal.Dongle
         }
 
         /// <summary>
-        /// Blocks until the reply is handled. A reply other than exactly four zero bytes is decoded
+        /// Blocks until the reply is handled, for at most 8 s. A reply other than exactly four zero bytes is decoded
         /// as the model name; otherwise the model is inferred from the name of the connected
         /// pairing entry. A non-empty model is cached under that entry's MAC and under
         /// ConnectedHeadsetMacByte, where FindConnectedHeadsetModel reads it back. An empty result
@@ -531,7 +534,7 @@ namespace Lordario.Protocal.Dongle
                 eventSignal.Set();
             };
             writeQueue.Enqueue(task);
-            eventSignal.WaitOne();
+            eventSignal.WaitOne(TimeSpan.FromSeconds(8));
             return ConnectedHeadsetModel;
         }
 
@@ -667,7 +670,7 @@ namespace Lordario.Protocal.Dongle
         }
         
         /// <summary>
-        /// Blocks until the reply is handled. Bit 0 of Value[0] means CALL and wins over bit 1,
+        /// Blocks until the reply is handled, for at most 8 s. Bit 0 of Value[0] means CALL and wins over bit 1,
         /// which means MUSIC. For example, 3 gives "00000011" and CALL, 2 gives MUSIC, and 0 gives
         /// NORMAL.
         /// </summary>
@@ -703,7 +706,7 @@ namespace Lordario.Protocal.Dongle
                 eventSignal.Set();
             };
             writeQueue.Enqueue(task);
-            eventSignal.WaitOne();
+            eventSignal.WaitOne(TimeSpan.FromSeconds(8));
             return WorkMode;
         }
         
@@ -1478,12 +1481,18 @@ namespace Lordario.Protocal.Dongle
             {
                 _otaHidStream = _hidDevice.Open();
             }
-            var writeData = HidDataUtil.GetLoop120SspWriteData((byte)0x10,dataFrame);
-            _otaHidStream.Write(writeData);
-            byte[] resultData = new byte[512];
-            _otaHidStream.Read(resultData);
-            _otaHidStream.Close();
-            _otaHidStream = null;
+            try
+            {
+                var writeData = HidDataUtil.GetLoop120SspWriteData((byte)0x10,dataFrame);
+                _otaHidStream.Write(writeData);
+                byte[] resultData = new byte[512];
+                _otaHidStream.Read(resultData);
+            }
+            finally
+            {
+                _otaHidStream.Close();
+                _otaHidStream = null;
+            }
         }
         
         /// <summary>
