@@ -136,8 +136,8 @@ namespace Lordario.Protocal.Dongle
                     {
                         // If a matching command is already waiting, the new one is parked in
                         // sameWriteList and not written. One device round trip then answers both
-                        // of them. The check and the parking hold lockSameWrite, so the listener's
-                        // answer pass runs wholly before or after them.
+                        // of them. The check and the parking or sending hold lockSameWrite, so the
+                        // listener's answer pass runs wholly before or after them.
                         lock (lockSameWrite)
                         if (CheckIsExistWaitingWriteData(taskProtocolData))
                         {
