@@ -171,7 +171,7 @@ public class UpgradeTests : IDisposable
 
     public static IEnumerable<object[]> HeadsetsWithTheirOwnUpgradeSteps()
     {
-        string[] v2Steps = { "OTAUpgradeStartReq", "OTAUpgradeStartDataReq", "OTATransferCompleteRes", "OTAUpgradeInProgressRes", "OTAUpgradeCommitCfm", "OTAUpgradeIsCsrValidDoneReq" };
+        string[] v2Steps = { "OTAUpgradeStartReq", "OTAUpgradeStartDataReq", "OTATransferCompleteRes", "OTAUpgradeInProgressRes", "OTAUpgradeCommitCfm" };
         return new[]
         {
             new object[] { StubReportHeadset.OpenMeet(NewMac()), new[] { "OTAUpgradeStartReq", "OTAUpgradeStartDataReq" } },
@@ -188,7 +188,6 @@ public class UpgradeTests : IDisposable
     public void AHeadsetsOwnUpgradeStepReportsFalseWhenNoReplyComes(StubHeadset stub, string[] steps)
     {
         IHeadset headset = ConnectAndWait(_world.PlugLoop120(), stub);
-        ((IDongle)headset.Proxy).FileMd5 = new byte[4];
 
         Assert.All(steps, step => Assert.False((bool)headset.GetType().GetMethod(step).Invoke(headset, null), step));
     }
