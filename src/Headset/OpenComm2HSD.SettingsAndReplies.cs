@@ -19,8 +19,7 @@ namespace Lordario.Protocal.Headset
 		public override bool SetLanguage(EnumHeadsetLanguage language)
 		{
 			bool result = true;
-			bool flag = !(this.Proxy == null);
-			if (flag)
+			if (this.Proxy != null)
 			{
 				// The requested language is kept so SetLanguageEvent can apply it once the device
 				// acknowledges with status 0. Another call before that reply overwrites the
@@ -30,7 +29,7 @@ namespace Lordario.Protocal.Headset
 				{
 					(byte)language
 				};
-				DataFrame dataFrame = new DataFrame(byte.MaxValue, 1, 0, 0, 10, 28680, writeBuff);
+				DataFrame dataFrame = new DataFrame(0xFF, 0x01, 0x00, 0x00, 0x0A, 0x7008, writeBuff);
 				TaskProtocolData taskProtocolData = new TaskProtocolData(this.GetWriteData(dataFrame));
 				taskProtocolData.ResponseReceivedEvent += this.SetLanguageEvent;
 				this.Proxy.writeQueue.Enqueue(taskProtocolData);
@@ -40,10 +39,9 @@ namespace Lordario.Protocal.Headset
 
 		public override EnumHeadsetEQ GetEQ()
 		{
-			bool flag = !(this.Proxy == null);
-			if (flag)
+			if (this.Proxy != null)
 			{
-				DataFrame dataFrame = new DataFrame(byte.MaxValue, 1, 0, 0, 10, 28681, null);
+				DataFrame dataFrame = new DataFrame(0xFF, 0x01, 0x00, 0x00, 0x0A, 0x7009, null);
 				TaskProtocolData taskProtocolData = new TaskProtocolData(this.GetWriteData(dataFrame));
 				taskProtocolData.ResponseReceivedEvent += this.GetEQEvent;
 				this.Proxy.writeQueue.Enqueue(taskProtocolData);
@@ -56,8 +54,7 @@ namespace Lordario.Protocal.Headset
 		public override bool SetEQ(EnumHeadsetEQ eq)
 		{
 			bool result = true;
-			bool flag = !(this.Proxy == null);
-			if (flag)
+			if (this.Proxy != null)
 			{
 				// The device counts sound profiles from zero while EnumHeadsetEQ is one higher;
 				// GetEQEvent adds the 1 back. Example: an enum value of 3 is sent as byte 2.
@@ -65,7 +62,7 @@ namespace Lordario.Protocal.Headset
 				{
 					(byte)((int)eq - 1)
 				};
-				DataFrame dataFrame = new DataFrame(byte.MaxValue, 1, 0, 0, 10, 28682, writeBuff);
+				DataFrame dataFrame = new DataFrame(0xFF, 0x01, 0x00, 0x00, 0x0A, 0x700A, writeBuff);
 				TaskProtocolData taskProtocolData = new TaskProtocolData(this.GetWriteData(dataFrame));
 				taskProtocolData.ResponseReceivedEvent += this.SetEQEvent;
 				// Like _setLang, the pending profile is committed only when SetEQEvent sees status
@@ -177,12 +174,10 @@ namespace Lordario.Protocal.Headset
 
 		private void GetVersionEvent(object sender, List<byte[]> readData)
 		{
-			bool flag = readData != null && readData.Count > 0;
-			if (flag)
+			if (readData != null && readData.Count > 0)
 			{
 				DataFrame dataFrame = this.GetDataFrame(readData[0]);
-				bool flag2 = dataFrame == null;
-				if (!flag2)
+				if (dataFrame != null)
 				{
 					byte[] payload = dataFrame.Payload;
 					byte[] byteArray = new byte[2];
@@ -198,23 +193,19 @@ namespace Lordario.Protocal.Headset
 
 		private void GetDualConnectionStatusEvent(object sender, List<byte[]> readData)
 		{
-			bool flag = readData != null && readData.Count > 0;
-			if (flag)
+			if (readData != null && readData.Count > 0)
 			{
 				DataFrame dataFrame = this.GetDataFrame(readData[0]);
-				bool flag2 = dataFrame == null;
-				if (!flag2)
+				if (dataFrame != null)
 				{
 					byte[] payload = dataFrame.Payload;
-					bool flag3 = payload == null || payload.Length < 2;
-					if (!flag3)
+					if (payload != null && payload.Length >= 2)
 					{
 						// Byte 0 is the status and byte 1 is the value; the flag changes only on
 						// status 0 and value 1 means enabled.
-						int result = (int)payload[0];
-						int value = (int)payload[1];
-						bool flag4 = result == 0;
-						if (flag4)
+						int result = payload[0];
+						int value = payload[1];
+						if (result == 0)
 						{
 							this.IsDualConnection = (value == 1);
 						}
@@ -225,20 +216,15 @@ namespace Lordario.Protocal.Headset
 
 		private void SetDualConnectionStatusEvent(object sender, List<byte[]> readData)
 		{
-			bool flag = readData != null && readData.Count > 0;
-			if (flag)
+			if (readData != null && readData.Count > 0)
 			{
 				DataFrame dataFrame = this.GetDataFrame(readData[0]);
-				bool flag2 = dataFrame == null;
-				if (!flag2)
+				if (dataFrame != null)
 				{
 					byte[] payload = dataFrame.Payload;
-					bool flag3 = payload == null;
-					if (!flag3)
+					if (payload != null)
 					{
-						int num = (int)payload[0];
-						bool flag4 = num == 0;
-						if (flag4)
+						if (payload[0] == 0)
 						{
 							// The device does not echo the new state, so a success status applies
 							// the value that was stored when the request was made.
@@ -251,12 +237,10 @@ namespace Lordario.Protocal.Headset
 
 		private void GetBatteryEvent(object sender, List<byte[]> readData)
 		{
-			bool flag = readData != null && readData.Count > 0;
-			if (flag)
+			if (readData != null && readData.Count > 0)
 			{
 				DataFrame dataFrame = this.GetDataFrame(readData[0]);
-				bool flag2 = dataFrame == null;
-				if (!flag2)
+				if (dataFrame != null)
 				{
 					// The reading is taken from payload bytes 1 and 2 in big-endian order; the
 					// copy is reversed so BitConverter, which follows host order on little-endian
@@ -265,63 +249,44 @@ namespace Lordario.Protocal.Headset
 					byte[] byteArray = new byte[2];
 					Array.Copy(payload, 1, byteArray, 0, 2);
 					Array.Reverse(byteArray);
-					int num = (int)BitConverter.ToInt16(byteArray, 0);
+					int battery = BitConverter.ToInt16(byteArray, 0);
 					// The reading is stepped down to a coarse level: above 4080 is 100, above 3900
 					// is 80, above 3785 is 60, above 3500 is 40, above 3000 is 20, and anything
 					// else is 0. Example: 4064 maps to 80.
-					bool flag3 = num > 4080;
-					if (flag3)
+					if (battery > 4080)
 					{
-						num = 100;
+						battery = 100;
+					}
+					else if (battery > 3900)
+					{
+						battery = 80;
+					}
+					else if (battery > 3785)
+					{
+						battery = 60;
+					}
+					else if (battery > 3500)
+					{
+						battery = 40;
+					}
+					else if (battery > 3000)
+					{
+						battery = 20;
 					}
 					else
 					{
-						bool flag4 = num > 3900;
-						if (flag4)
-						{
-							num = 80;
-						}
-						else
-						{
-							bool flag5 = num > 3785;
-							if (flag5)
-							{
-								num = 60;
-							}
-							else
-							{
-								bool flag6 = num > 3500;
-								if (flag6)
-								{
-									num = 40;
-								}
-								else
-								{
-									bool flag7 = num > 3000;
-									if (flag7)
-									{
-										num = 20;
-									}
-									else
-									{
-										num = 0;
-									}
-								}
-							}
-						}
+						battery = 0;
 					}
 					// A computed 0 is never stored, so the previous Battery value stays in place
 					// when the reading is at or below 3000.
-					bool flag8 = num > 0;
-					if (flag8)
+					if (battery > 0)
 					{
-						this.Battery = num;
+						this.Battery = battery;
 					}
 					// The alert fires once per isRemindLowBat flag: nothing in these handlers
 					// clears it, so later low readings raise no further events. It checks the
 					// stored Battery, which may be an older value when the new reading was 0.
-					bool flag9 = this.Battery <= 20 && !this.isRemindLowBat;
-					if (flag9)
+					if (this.Battery <= 20 && !this.isRemindLowBat)
 					{
 						this.log.Warn("低电量提醒 :" + this.Battery.ToString());
 						this.isRemindLowBat = true;
@@ -348,15 +313,12 @@ namespace Lordario.Protocal.Headset
 			foreach (byte[] readData in readDataList)
 			{
 				DataFrame dataFrame = this.GetDataFrame(readData);
-				bool flag = dataFrame != null;
-				if (flag)
+				if (dataFrame != null)
 				{
-					int num = 3;
+					int offset = 3;
 					byte[] payload = dataFrame.Payload;
 					HistoryPairDevice historyPairDevice = new HistoryPairDevice();
-					int num2 = (int)payload[num];
-					bool flag2 = num2 == 0;
-					if (flag2)
+					if (payload[offset] == 0)
 					{
 						historyPairDevice.Status = false;
 					}
@@ -364,27 +326,24 @@ namespace Lordario.Protocal.Headset
 					{
 						historyPairDevice.Status = true;
 					}
-					num++;
-					byte[] array = new byte[6];
-					Array.Copy(payload, num, array, 0, array.Length);
-					historyPairDevice.MacByte = array;
-					num += 6;
-					int num3 = (int)payload[num];
-					bool flag3 = num3 != 0;
-					if (flag3)
+					offset++;
+					byte[] mac = new byte[6];
+					Array.Copy(payload, offset, mac, 0, mac.Length);
+					historyPairDevice.MacByte = mac;
+					offset += 6;
+					int nameLength = payload[offset];
+					if (nameLength != 0)
 					{
-						num++;
-						byte[] array2 = new byte[num3];
-						Array.Copy(payload, num, array2, 0, num3);
+						offset++;
+						byte[] nameBytes = new byte[nameLength];
+						Array.Copy(payload, offset, nameBytes, 0, nameLength);
 						// Trailing zero padding is cut from the name. Records with a zero length,
 						// or a name that is empty after trimming, are left out of the list.
-						int num4 = Array.FindLastIndex<byte>(array2, (byte x) => x != 0) + 1;
-						Array.Resize<byte>(ref array2, num4);
-						string name = Encoding.UTF8.GetString(array2);
+						Array.Resize(ref nameBytes, Array.FindLastIndex(nameBytes, x => x != 0) + 1);
+						string name = Encoding.UTF8.GetString(nameBytes);
 						historyPairDevice.Name = name;
-						num += num3;
-						bool flag4 = !string.IsNullOrEmpty(name);
-						if (flag4)
+						offset += nameLength;
+						if (!string.IsNullOrEmpty(name))
 						{
 							historyPairHeadsets.Add(historyPairDevice);
 						}
@@ -393,8 +352,7 @@ namespace Lordario.Protocal.Headset
 			}
 			// The stored list is replaced only when at least one named device was parsed, so an
 			// empty reply keeps the previous list.
-			bool flag5 = historyPairHeadsets != null && historyPairHeadsets.Count > 0;
-			if (flag5)
+			if (historyPairHeadsets != null && historyPairHeadsets.Count > 0)
 			{
 				this.HistoryPairHeadsets = historyPairHeadsets;
 			}
@@ -406,24 +364,19 @@ namespace Lordario.Protocal.Headset
 
 		private void DeleteHistoryPairDeviceEvent(object sender, List<byte[]> readData)
 		{
-			bool flag = readData != null && readData.Count > 0;
-			if (flag)
+			if (readData != null && readData.Count > 0)
 			{
 				DataFrame dataFrame = this.GetDataFrame(readData[0]);
-				bool flag2 = dataFrame == null;
-				if (!flag2)
+				if (dataFrame != null)
 				{
 					byte[] payload = dataFrame.Payload;
-					bool flag3 = payload == null;
-					if (!flag3)
+					if (payload != null)
 					{
-						int num = (int)payload[0];
-						bool flag4 = num == 0;
-						if (flag4)
+						if (payload[0] == 0)
 						{
 							// The entry is matched by the MAC stored when the delete was
 							// requested; REFRESH is raised only after the status is 0.
-							HistoryPairDevice historyPairDevice = this.HistoryPairHeadsets.Find((HistoryPairDevice item) => item.MacByte.SequenceEqual(this._deleteDeviceByte));
+							HistoryPairDevice historyPairDevice = this.HistoryPairHeadsets.Find(item => item.MacByte.SequenceEqual(this._deleteDeviceByte));
 							this.HistoryPairHeadsets.Remove(historyPairDevice);
 							this.OnHeadsetEvent(new HeadsetEventData
 							{
@@ -437,18 +390,15 @@ namespace Lordario.Protocal.Headset
 
 		private void ConnectDeviceEvent(object sender, List<byte[]> readData)
 		{
-			bool flag = readData != null && readData.Count > 0;
-			if (flag)
+			if (readData != null && readData.Count > 0)
 			{
 				DataFrame dataFrame = this.GetDataFrame(readData[0]);
-				bool flag2 = dataFrame == null;
-				if (!flag2)
+				if (dataFrame != null)
 				{
 					byte[] payload = dataFrame.Payload;
-					bool flag3 = payload == null;
-					if (!flag3)
+					if (payload != null)
 					{
-						int num = (int)payload[0];
+						int status = payload[0];
 					}
 				}
 			}
@@ -456,22 +406,17 @@ namespace Lordario.Protocal.Headset
 
 		private void DisConnectDeviceEvent(object sender, List<byte[]> readData)
 		{
-			bool flag = readData != null && readData.Count > 0;
-			if (flag)
+			if (readData != null && readData.Count > 0)
 			{
 				DataFrame dataFrame = this.GetDataFrame(readData[0]);
-				bool flag2 = dataFrame == null;
-				if (!flag2)
+				if (dataFrame != null)
 				{
 					byte[] payload = dataFrame.Payload;
-					bool flag3 = payload == null;
-					if (!flag3)
+					if (payload != null)
 					{
-						int num = (int)payload[0];
-						bool flag4 = num == 0;
-						if (flag4)
+						if (payload[0] == 0)
 						{
-							HistoryPairDevice historyPairDevice = this.HistoryPairHeadsets.Find((HistoryPairDevice item) => item.MacByte.SequenceEqual(this._disConnectMac));
+							HistoryPairDevice historyPairDevice = this.HistoryPairHeadsets.Find(item => item.MacByte.SequenceEqual(this._disConnectMac));
 							if (historyPairDevice != null)
 							{
 								historyPairDevice.Status = false;
@@ -488,27 +433,20 @@ namespace Lordario.Protocal.Headset
 
 		private void GetLanguageEvent(object sender, List<byte[]> readData)
 		{
-			bool flag = readData != null && readData.Count > 0;
-			if (flag)
+			if (readData != null && readData.Count > 0)
 			{
 				DataFrame dataFrame = this.GetDataFrame(readData[0]);
-				bool flag2 = dataFrame == null;
-				if (!flag2)
+				if (dataFrame != null)
 				{
 					byte[] payload = dataFrame.Payload;
-					bool flag3 = payload == null;
-					if (!flag3)
+					if (payload != null)
 					{
-						int num = (int)payload[0];
-						bool flag4 = num == 0;
-						if (flag4)
+						if (payload[0] == 0)
 						{
-							int num2 = (int)payload[1];
 							EnumHeadsetLanguage language;
 							// The byte is matched as a numeric enum value. Values that TryParse
 							// rejects leave Language unchanged.
-							bool flag5 = System.Enum.TryParse<EnumHeadsetLanguage>(num2.ToString(), out language);
-							if (flag5)
+							if (System.Enum.TryParse(payload[1].ToString(), out language))
 							{
 								this.Language = language;
 							}
@@ -520,20 +458,15 @@ namespace Lordario.Protocal.Headset
 
 		private void SetLanguageEvent(object sender, List<byte[]> readData)
 		{
-			bool flag = readData != null && readData.Count > 0;
-			if (flag)
+			if (readData != null && readData.Count > 0)
 			{
 				DataFrame dataFrame = this.GetDataFrame(readData[0]);
-				bool flag2 = dataFrame == null;
-				if (!flag2)
+				if (dataFrame != null)
 				{
 					byte[] payload = dataFrame.Payload;
-					bool flag3 = payload == null;
-					if (!flag3)
+					if (payload != null)
 					{
-						int num = (int)payload[0];
-						bool flag4 = num == 0;
-						if (flag4)
+						if (payload[0] == 0)
 						{
 							this.Language = this._setLang;
 						}
@@ -544,26 +477,20 @@ namespace Lordario.Protocal.Headset
 
 		private void GetEQEvent(object sender, List<byte[]> readData)
 		{
-			bool flag = readData != null && readData.Count > 0;
-			if (flag)
+			if (readData != null && readData.Count > 0)
 			{
 				DataFrame dataFrame = this.GetDataFrame(readData[0]);
-				bool flag2 = dataFrame == null;
-				if (!flag2)
+				if (dataFrame != null)
 				{
 					byte[] payload = dataFrame.Payload;
-					bool flag3 = payload == null;
-					if (!flag3)
+					if (payload != null)
 					{
-						bool flag4 = (int)payload[0] == 0;
-						if (flag4)
+						if (payload[0] == 0)
 						{
-							int num = (int)payload[1];
 							EnumHeadsetEQ eq;
 							// This undoes the offset applied in SetEQ: a device value of 2 parses
 							// as enum value 3. A value that TryParse rejects leaves EQ unchanged.
-							bool flag5 = System.Enum.TryParse<EnumHeadsetEQ>((num + 1).ToString(), out eq);
-							if (flag5)
+							if (System.Enum.TryParse((payload[1] + 1).ToString(), out eq))
 							{
 								this.EQ = eq;
 							}
@@ -575,20 +502,15 @@ namespace Lordario.Protocal.Headset
 
 		private void SetEQEvent(object sender, List<byte[]> readData)
 		{
-			bool flag = readData != null && readData.Count > 0;
-			if (flag)
+			if (readData != null && readData.Count > 0)
 			{
 				DataFrame dataFrame = this.GetDataFrame(readData[0]);
-				bool flag2 = dataFrame == null;
-				if (!flag2)
+				if (dataFrame != null)
 				{
 					byte[] payload = dataFrame.Payload;
-					bool flag3 = payload == null;
-					if (!flag3)
+					if (payload != null)
 					{
-						int num = (int)payload[0];
-						bool flag4 = num == 0;
-						if (flag4)
+						if (payload[0] == 0)
 						{
 							this.EQ = this._setEQ;
 						}
@@ -609,15 +531,12 @@ namespace Lordario.Protocal.Headset
 			for (int i = 0; i < 10; i++)
 			{
 				result = this.Proxy.ReadData(hidStream);
-				bool flag = result != null && result.Length >= 1 && result[0] == 17;
-				if (flag)
+				if (result != null && result.Length >= 1 && result[0] == 0x11)
 				{
 					DataFrame dataFrame = this.GetDataFrame(result);
-					bool flag2 = dataFrame != null;
-					if (flag2)
+					if (dataFrame != null)
 					{
-						bool flag3 = dataFrame.Command == cmd;
-						if (flag3)
+						if (dataFrame.Command == cmd)
 						{
 							break;
 						}
