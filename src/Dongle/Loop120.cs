@@ -762,10 +762,10 @@ namespace Lordario.Protocal.Dongle
                     }
                     else
                     {
-                        Uuid = 65264;
+                        Uuid = 0xFEF0;
                         if ("110\0".Equals(ConnectedHeadsetModel))
                         {
-                            Uuid = 4353;
+                            Uuid = 0x1101;
                         }
                         if (GetHeadsetSppStaus(Uuid))
                         {

@@ -11,7 +11,7 @@ namespace Lordario.Protocal.Headset
 {
     public partial class OpenComm2HSD : IHeadset
     {
-        /** [UPGRADE OTA处理，升级共通处理] 【协议完成】
+        /** [UPGRADE OTA处理，升级共通处理]
          * [中断请求]
          * Tip: 通过该指令来进行OTA升级中断
          */
@@ -19,7 +19,7 @@ namespace Lordario.Protocal.Headset
         {
             try
             {
-                if (!(this.Proxy == null))
+                if (this.Proxy != null)
                 {
                     // The abort request sends a fixed three-byte parameter; the reply must carry
                     // command 0x8642 with a first payload byte of zero to count as accepted.
@@ -49,7 +49,7 @@ namespace Lordario.Protocal.Headset
             return false;
         }
 
-        /** [UPGRADE OTA处理，升级共通处理] 【协议完成】
+        /** [UPGRADE OTA处理，升级共通处理]
          * [消息处理]
          * Tip: 在段头 BEST_CMD_OBJ_STANDARD_UPGRADE (0x4003)对应的命令的消息处理
          */
@@ -149,7 +149,7 @@ namespace Lordario.Protocal.Headset
         }
 
 
-        /** [UPGRADE OTA处理，升级独有处理] 【协议完成】
+        /** [UPGRADE OTA处理，升级独有处理]
          * [获取4字节Int数据]
          * Tip: 从四字节数组提取Int数据
          */
@@ -173,7 +173,7 @@ namespace Lordario.Protocal.Headset
             return BitConverter.ToInt32(intBytes, 0);
         }
 
-        /** [UPGRADE OTA处理，升级独有处理] 【协议完成】
+        /** [UPGRADE OTA处理，升级独有处理]
          * [获取2字节Ushort数据]
          * Tip: 从两字节数组提取Ushort数据
          */
@@ -202,7 +202,7 @@ namespace Lordario.Protocal.Headset
             }
         }
 
-        /** [UPGRADE OTA处理，升级共通处理] 【协议完成】
+        /** [UPGRADE OTA处理，升级共通处理]
          *[重启OTA升级]
          * 中断升级后，耳机仓交流后，耳机和耳机仓重新连接后，重启升级逻辑
          */

@@ -128,7 +128,7 @@ namespace Lordario.Protocal.Headset
         {
             // Only queues a read; the returned Battery is the last cached value, updated later by
             // GetBatteryEvent.
-            if (!(Proxy == null))
+            if (Proxy != null)
             {
                 DataFrame dataFrame = new DataFrame(0xff, 0x01, 0x00, 0x00, 0x0a, 0x0302,null); //发送数据转换为byte数据   
                 TaskProtocolData taskData = new TaskProtocolData(GetWriteData(dataFrame));//封装为Task可执行数据
@@ -145,7 +145,7 @@ namespace Lordario.Protocal.Headset
         /// <returns></returns>
         public override bool ConnectDevice(byte[] mac)
         {
-            if (!(Proxy == null))
+            if (Proxy != null)
             {
                 // Kept so ConnectDeviceEvent can match the reply to the address that was asked
                 // for.
@@ -171,7 +171,7 @@ namespace Lordario.Protocal.Headset
         /// <returns></returns>
         public override bool DisconnectDevice(byte[] mac)
         {
-            if (!(Proxy == null))
+            if (Proxy != null)
             {
                 _disConnectMac = mac;
                 byte[] bytes1 = new byte[] { 0x00 };
@@ -188,7 +188,7 @@ namespace Lordario.Protocal.Headset
 
         public override string GetVersion()
         {
-            if (!(Proxy == null))
+            if (Proxy != null)
             {
                 DataFrame dataFrame = new DataFrame(0xff, 0x01, 0x00, 0x00, 0x0a, 0x7006, null); ;
                 TaskProtocolData taskData = new TaskProtocolData(GetWriteData(dataFrame));//封装为Task可执行数据
@@ -203,7 +203,7 @@ namespace Lordario.Protocal.Headset
 
         public override List<HistoryPairDevice> GetHistoryPairDevice()
         {
-            if (!(Proxy == null))
+            if (Proxy != null)
             {
                 DataFrame dataFrame = new DataFrame(0xff, 0x01, 0x00, 0x00, 0x0a, 0x7004, null);
                 TaskProtocolData taskData = new TaskProtocolData(GetWriteData(dataFrame));//封装为Task可执行数据

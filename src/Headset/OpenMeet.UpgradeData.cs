@@ -13,7 +13,7 @@ namespace Lordario.Protocal.Headset
         #region OTAUpgradeStart
         public bool OTAUpgradeStartReq()
         {
-            if (!(Proxy == null))
+            if (Proxy != null)
             {
                 byte[] payload = { 0x01, 0x0, 0x0 };//数据帧的具体内容
                 DataFrame OTAUpgradeStartReqData = new DataFrame(0xff, 0x04, 0x00, (byte)payload.Length, 0x1d, 0x0c02, payload);
@@ -30,7 +30,7 @@ namespace Lordario.Protocal.Headset
         #region OTAUpgradeStartData
         public bool OTAUpgradeStartDataReq()
         {
-            if (!(Proxy == null))
+            if (Proxy != null)
             {
                 byte[] payload = { 0x15, 0x0, 0x0 };//数据帧的具体内容
                 DataFrame OTAUpgradeStartDataReqData = new DataFrame(0xff, 0x04, 0x00, (byte)payload.Length, 0x1d, 0x0c02, payload);

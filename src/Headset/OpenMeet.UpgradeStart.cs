@@ -14,27 +14,27 @@ namespace Lordario.Protocal.Headset
     {
         public override bool IsUpgrade()
         {
-            int num = 0;
+            int attempt = 0;
             // Polls up to 10 times at 500 ms (about 5 s). A reconnect is requested after each
             // failed status check, so the last attempt is never rechecked inside the loop.
-            while (num < 10)
+            while (attempt < 10)
             {
                 Thread.Sleep(500);
-                if (Proxy.GetHeadsetSppStaus(4353))
+                if (Proxy.GetHeadsetSppStaus(0x1101))
                 {
                     break;
                 }
-                num++;
-                Proxy.ConnectHeadsetSsp(MacByte, 4353);
+                attempt++;
+                Proxy.ConnectHeadsetSsp(MacByte, 0x1101);
             }
             // Opening the upgrade channel is only a probe, so a successful connect is closed again
             // right away. The result is inverted: true means the connect failed.
-            bool flag = this.OTAUpgradeConnect();
-            if (flag)
+            bool connected = this.OTAUpgradeConnect();
+            if (connected)
             {
                 OTAUpgradeDisconnect();
             }
-            return !flag;
+            return !connected;
 
         }
 
