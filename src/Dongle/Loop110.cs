@@ -351,7 +351,7 @@ namespace Lordario.Protocal.Dongle
             // survives a timeout.
             ManualResetEvent eventSignal = new ManualResetEvent(false);
             DataFrame dataFrame = new DataFrame(0xFF, 0x01, 0x00, 0x00, 0x0A, 0x7001, null);
-            TaskProtocolData taskProtocolData = new TaskProtocolData(HidDataUtil.GetSspWriteData((byte)0x10, dataFrame));
+            TaskProtocolData taskProtocolData = new TaskProtocolData(HidDataUtil.GetSspWriteData(0x10, dataFrame));
 
             taskProtocolData.ResponseReceivedEvent += (object sender, List<byte[]> readData) =>
             {
@@ -1115,7 +1115,7 @@ namespace Lordario.Protocal.Dongle
                 // frame's length is the byte at its offset + 3, plus 8. The scan stops once the
                 // offset reaches that length value, and a copy that runs past the buffer ends it,
                 // returning the frames read so far.
-                byte[] realDataPayloadLengthByte = new byte[] { readData[4], readData[3], (byte)0x00, (byte)0x00 };
+                byte[] realDataPayloadLengthByte = new byte[] { readData[4], readData[3], 0x00, 0x00 };
                 int realDataPayloadLength = BitConverter.ToInt32(realDataPayloadLengthByte, 0);
                 int initIndex = 5;
                 while (initIndex < realDataPayloadLength)
@@ -1280,7 +1280,7 @@ namespace Lordario.Protocal.Dongle
         /// <param name="dataFrame"></param>
         public override DataFrame SendOTAMessage(DataFrame dataFrame)
         {
-            byte[] writeData = HidDataUtil.GetSspWriteData((byte)0x10, dataFrame);
+            byte[] writeData = HidDataUtil.GetSspWriteData(0x10, dataFrame);
             log.Info("writeData:" + BitConverter.ToString(writeData).Replace("-", ""));
             WriteData(writeData);
             return null;
@@ -1301,7 +1301,7 @@ namespace Lordario.Protocal.Dongle
             }
             try
             {
-                byte[] writeData = HidDataUtil.GetSspWriteData((byte)0x10, dataFrame);
+                byte[] writeData = HidDataUtil.GetSspWriteData(0x10, dataFrame);
                 _otaHidStream.Write(writeData);
                 var resposeData = new byte[512];
                 _otaHidStream.Read(resposeData);

@@ -1483,7 +1483,7 @@ namespace Lordario.Protocal.Dongle
             }
             try
             {
-                var writeData = HidDataUtil.GetLoop120SspWriteData((byte)0x10,dataFrame);
+                var writeData = HidDataUtil.GetLoop120SspWriteData(0x10,dataFrame);
                 _otaHidStream.Write(writeData);
                 byte[] resultData = new byte[512];
                 _otaHidStream.Read(resultData);
@@ -1637,8 +1637,8 @@ namespace Lordario.Protocal.Dongle
                         {
                             byte[] payload = sspData.Payload;
                             // data[0]:1 call,data[0]:2 music,data[1]:累计包数，data[2]包序号 
-                            int totalPackage = (int)payload[1];
-                            int packageOrder = (int)payload[2];
+                            int totalPackage = payload[1];
+                            int packageOrder = payload[2];
                             if (totalPackage != packageOrder + 1)
                             {
                                 // 多包数据，继续加入Data
@@ -1793,7 +1793,7 @@ namespace Lordario.Protocal.Dongle
             {
                 while (readData.Length > index)
                 {
-                    byte[] sspData = new byte[(int)(readData[index + 3] + 8)];
+                    byte[] sspData = new byte[readData[index + 3] + 8];
                     Array.Copy(readData, index, sspData, 0, sspData.Length);
                     var dataFrame = DataFrame.FromBytes(sspData);
                     if (dataFrame != null)
@@ -1860,8 +1860,8 @@ namespace Lordario.Protocal.Dongle
 
                     // startIndex counts the report byte at 0 here, so the remainder starts right
                     // after the packet.
-                    startIndex = (int)(startIndex + totalLen + 8);//8为总字节数
-                    byte[] remainingBytes = new byte[currentReadData.Length - (int)startIndex];  
+                    startIndex = startIndex + totalLen + 8;//8为总字节数
+                    byte[] remainingBytes = new byte[currentReadData.Length - startIndex];  
                     Array.Copy(currentReadData, startIndex, remainingBytes, 0, remainingBytes.Length);
                     currentReadData = remainingBytes;
 
@@ -2115,7 +2115,7 @@ namespace Lordario.Protocal.Dongle
         /// </summary>
         public override DataFrame SendOTAMessage(DataFrame dataFrame)
         {
-            var writeData = HidDataUtil.GetLoop120SspWriteData((byte)0x10,dataFrame);
+            var writeData = HidDataUtil.GetLoop120SspWriteData(0x10,dataFrame);
             log.Info("writeData:" + System.BitConverter.ToString(writeData).Replace("-", ""));
             WriteData(writeData);
             return null;

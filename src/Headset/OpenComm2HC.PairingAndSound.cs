@@ -37,11 +37,11 @@ namespace Lordario.Protocal.Headset
                 {
                     // Opening and closing pairing mode use different command codes rather than one
                     // code with a flag.
-                    data = new ProtocolData((byte)Lordario.Protocal.Enum.EnumDataCategory.SYSTEM_SETTINGS, 1, 0x1D);
+                    data = new ProtocolData((byte)EnumDataCategory.SYSTEM_SETTINGS, 1, 0x1D);
                 }
                 else
                 {
-                    data = new ProtocolData((byte)Lordario.Protocal.Enum.EnumDataCategory.SYSTEM_SETTINGS, 1, 0x23);
+                    data = new ProtocolData((byte)EnumDataCategory.SYSTEM_SETTINGS, 1, 0x23);
                 }
                 var task = new TaskProtocolData(data.ToBytes());
 
@@ -76,7 +76,7 @@ namespace Lordario.Protocal.Headset
                 ProtocolData data;
                 if (isOpen)
                 {
-                    data = new ProtocolData((byte)Lordario.Protocal.Enum.EnumDataCategory.SYSTEM_SETTINGS, 1, 0x11);
+                    data = new ProtocolData((byte)EnumDataCategory.SYSTEM_SETTINGS, 1, 0x11);
                 }
                 else
                 {
@@ -99,20 +99,20 @@ namespace Lordario.Protocal.Headset
         /// This model does not support sound type or volume, so getters report UNKNOWN and setters
         /// report success without sending anything.
         /// </summary>
-        public override Lordario.Protocal.Enum.EnumHeadsetSoundType GetSoundType()
+        public override EnumHeadsetSoundType GetSoundType()
         {
-            return Lordario.Protocal.Enum.EnumHeadsetSoundType.UNKNOWN;
+            return EnumHeadsetSoundType.UNKNOWN;
         }
-        public override bool SetSoundType(Lordario.Protocal.Enum.EnumHeadsetSoundType soundType)
+        public override bool SetSoundType(EnumHeadsetSoundType soundType)
         {
             bool result = true;
             return result;
         }
         public override EnumHeadsetSoundVolume GetSoundVolume()
         {
-            return Lordario.Protocal.Enum.EnumHeadsetSoundVolume.UNKNOWN;
+            return EnumHeadsetSoundVolume.UNKNOWN;
         }
-        public override bool SetSoundVolume(Lordario.Protocal.Enum.EnumHeadsetSoundVolume soundVolume)
+        public override bool SetSoundVolume(EnumHeadsetSoundVolume soundVolume)
         {
             bool result = true;
             return result;

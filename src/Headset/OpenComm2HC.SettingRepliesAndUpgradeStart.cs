@@ -192,7 +192,7 @@ namespace Lordario.Protocal.Headset
             {
                 byte[] md5Bytes = md5.ComputeHash(_fileBytes);
 
-                arraySend[0] = (byte)0x13;
+                arraySend[0] = 0x13;
                 arraySend[2] = 0x04;
                 for (int i = 3; i < 7; i++)
                 {

@@ -39,17 +39,17 @@ namespace Lordario.Protocal.Headset
                 // 1000, currentIndex 900, request 250 gives 100 and isEndData true.
                 bool isEndData = requestCount >= (_fileBytes.Length - currentIndex);
                 requestCount = isEndData ? (_fileBytes.Length - currentIndex) : requestCount;
-                int needTranSmitDataLocalSplitSize = (int)requestCount;
+                int needTranSmitDataLocalSplitSize = requestCount;
                 bool IsCsrValidDone = true;
                 int i = 0;
                 while ((needTranSmitDataLocalSplitSize > 0) && Proxy.IsOTAStart)
                 {
-                    int readSize = Math.Min(maxTranportDataSize, (int)needTranSmitDataLocalSplitSize);
+                    int readSize = Math.Min(maxTranportDataSize, needTranSmitDataLocalSplitSize);
                     // Clamps the final packet so Array.Copy never reads past the end of the file.
                     if ((currentIndex + readSize) > _fileBytes.Length)
                     {
 
-                        readSize = (int)(_fileBytes.Length - currentIndex);
+                        readSize = _fileBytes.Length - currentIndex;
                     }
 
 
@@ -169,7 +169,7 @@ namespace Lordario.Protocal.Headset
             if (Proxy.FileMd5 != null)
             {
                 var sarr = new byte[3] { 0x16, 0x00, 0x04 };
-                sarr = (byte[])HidDataUtil.ConcatArrays(sarr, Proxy.FileMd5);
+                sarr = HidDataUtil.ConcatArrays(sarr, Proxy.FileMd5);
                 var df = new DataFrame(0xFF, 0x01, 0x00, (byte)sarr.Length, 0x0A, 0x0642, sarr);
 
                

@@ -68,7 +68,7 @@ namespace Lordario.Protocal.Headset
                         new ProtocolData(20, 1, 17, null);
                 else
                     taskData =
-                        new ProtocolData(20, 1, (ushort)16, Proxy.MacByte);
+                        new ProtocolData(20, 1, 16, Proxy.MacByte);
 
                 var taskProtocolData = new TaskProtocolData(taskData.ToBytes());
                 taskProtocolData.ResponseReceivedEvent += SetDualConnectionStatusEvent;

@@ -78,7 +78,7 @@ namespace Lordario.Protocal.Headset
                     {
                         data = HidDataUtil.ConcatArrays(new byte[][] { new byte[] { 0x04 }, length2, new byte[1], payLoad });
                     }
-                    byte[] allData = HidDataUtil.GetOpenMeetSspUpdataDataWriteData((byte)0x10, 0x04, 0x1d, 0x0c02, data);
+                    byte[] allData = HidDataUtil.GetOpenMeetSspUpdataDataWriteData(0x10, 0x04, 0x1d, 0x0c02, data);
                     // A frame over 512 bytes is split in two: the first 512 bytes are re-marked in
                     // place, and the rest goes out behind a new 9-byte header.
                     if (allData.Length > 512)

@@ -26,7 +26,7 @@ namespace Lordario.Protocal.Headset
                         // Each request carries the file checksum after the three header bytes, so
                         // the payload length grows by the checksum size.
                         payload = HidDataUtil.ConcatArrays(payload, Proxy.FileMd5);
-                        var packetData = new DataFrame((byte)0xFF, (byte)0x04, (byte)0x00, (byte)payload.Length, (ushort)0x1D, (ushort)0x0C02, payload);
+                        var packetData = new DataFrame(0xFF, 0x04, 0x00, (byte)payload.Length, 0x1D, 0x0C02, payload);
                         log.Info("OTAUpgradeIsCsrValidDoneReq");
                         DataFrame responseData = Proxy.SendOTAMessage(packetData);
 
@@ -52,7 +52,7 @@ namespace Lordario.Protocal.Headset
             UpgradeProgressEventParam param = new UpgradeProgressEventParam(UpgradeErrorCode.IN_PROGRESS, 99, Name);
             Proxy.SendOTAProgress(param);
             byte[] payload = { 0x0C, 0x00, 0x01, 0x00 };
-            DataFrame dataFrame = new DataFrame((byte)0xFF, (byte)0x04, (byte)0x00, (byte)payload.Length, (ushort)0x1D, (ushort)0x0C02, payload);
+            DataFrame dataFrame = new DataFrame(0xFF, 0x04, 0x00, (byte)payload.Length, 0x1D, 0x0C02, payload);
             log.Info("OTATransferCompleteRes");
             DataFrame responseData = Proxy.SendOTAMessage(dataFrame);
             if (responseData != null) {
@@ -69,7 +69,7 @@ namespace Lordario.Protocal.Headset
                 return false;
             }
             byte[] payload = { 0x0E, 0x00, 0x01, 0x00 };
-            DataFrame dataFrame = new DataFrame((byte)0xFF, (byte)0x04, (byte)0x00, (byte)payload.Length, (ushort)0x1D, (ushort)0x0C02, payload);
+            DataFrame dataFrame = new DataFrame(0xFF, 0x04, 0x00, (byte)payload.Length, 0x1D, 0x0C02, payload);
             log.Info("OTAUpgradeInProgressRes");
             DataFrame responseData = Proxy.SendOTAMessage(dataFrame);
             if (responseData != null) {
@@ -84,7 +84,7 @@ namespace Lordario.Protocal.Headset
                 return false;
             }
             byte[] payload = { 0x10, 0x00, 0x01, 0x00 };
-            DataFrame dataFrame = new DataFrame((byte)0xFF, (byte)0x04, (byte)0x00, (byte)payload.Length, (ushort)0x1D, (ushort)0x0C02, payload);
+            DataFrame dataFrame = new DataFrame(0xFF, 0x04, 0x00, (byte)payload.Length, 0x1D, 0x0C02, payload);
             // The log text differs from the method name, so look for this string when tracing the
             // commit step.
             log.Info("UPGRADE_IN_PROGRESS_RES");

@@ -47,7 +47,7 @@ namespace Lordario.Protocal.OTA
         public void UpgradeConnect()
         {
             log.Info("OTAUpgradeConnect");
-            DataFrame message = new DataFrame(AccFeaId.MAIN_SETTING, OpCodes.OP_REQUEST, 0, 0, ModuleId.OTA, (ushort)1600, null);
+            DataFrame message = new DataFrame(AccFeaId.MAIN_SETTING, OpCodes.OP_REQUEST, 0, 0, ModuleId.OTA, 0x0640, null);
             _proxy.SendOTAMessage(message);
         }
 
@@ -142,7 +142,7 @@ namespace Lordario.Protocal.OTA
 
                     // This frame uses feature id 0xff, unlike the command frames that use
                     // MAIN_SETTING, and goes through OTATransferData rather than SendOTAMessage.
-                    DataFrame message = new DataFrame(0xff, OpCodes.OP_REQUEST, 0, (byte)payload.Length, ModuleId.OTA, InteractionCommand.OTA_COMMAND_UPGRADE, payload);
+                    DataFrame message = new DataFrame(AccFeaId.MAIN_SETTING, OpCodes.OP_REQUEST, 0, (byte)payload.Length, ModuleId.OTA, InteractionCommand.OTA_COMMAND_UPGRADE, payload);
                     log.Info("OTATransferData : " + BitConverter.ToString(message.ToBytes()).Replace("-", ""));
                     _proxy.OTATransferData(message);
 
@@ -211,7 +211,7 @@ namespace Lordario.Protocal.OTA
             log.Info("OTAUnregister");
             // Uses the same MTU payload as the prepare frame but with command id 16386.
             byte[] payload = { OpCodes.OTA_PREPARE_MTU };
-            DataFrame message = new DataFrame(AccFeaId.MAIN_SETTING, OpCodes.OP_REQUEST, 0, (byte)payload.Length, ModuleId.OTA, (ushort)16386, payload);
+            DataFrame message = new DataFrame(AccFeaId.MAIN_SETTING, OpCodes.OP_REQUEST, 0, (byte)payload.Length, ModuleId.OTA, 0x4002, payload);
             _proxy.SendOTAMessage(message);
         }
 

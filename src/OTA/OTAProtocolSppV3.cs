@@ -195,9 +195,9 @@ namespace Lordario.Protocal.OTA
                     // before and after the transfer. Half the image sent gives floor(48) + 2 = 50.
                     var upgradePer = Math.Floor((double)_dataCount / upgradeFileData.Length * 96) + 2;
 
-                    if (upgradePer > (double)98.0)
+                    if (upgradePer > 98.0)
                     {
-                        upgradePer = (double)98.0;
+                        upgradePer = 98.0;
                     }
 
                     // The event is optional, so a null handler just skips the report.
