@@ -1120,8 +1120,8 @@ namespace Lordario.Protocal.Dongle
                 int initIndex = 5;
                 while (initIndex < realDataPayloadLength)
                 {
-                    int pd = initIndex + 3;
-                    int dataLength = readData[pd] + 8;
+                    int payloadLengthIndex = initIndex + 3;
+                    int dataLength = readData[payloadLengthIndex] + 8;
                     byte[] realByte = new byte[dataLength];
                     Array.Copy(readData, initIndex, realByte, 0, realByte.Length);
                     DataFrame resultDataFrame = DataFrame.FromBytes(realByte);
@@ -1250,13 +1250,13 @@ namespace Lordario.Protocal.Dongle
                     byte[] hexData = ProtocolData110.FromBytes(readData[0]).Value;
                     byte workMode = hexData[0];
                     log.Info("GetWorkMode: " + workMode.ToString());
-                    string str = Convert.ToString(workMode, 2).PadLeft(8, '0');
-                    log.Info("GetWorkMode binary: " + str);
-                    if (str[str.Length-1]=='1')
+                    string binary = Convert.ToString(workMode, 2).PadLeft(8, '0');
+                    log.Info("GetWorkMode binary: " + binary);
+                    if (binary[binary.Length-1]=='1')
                     {
                         WorkMode = EnumDongleWorkMode.CALL;
                     }
-                    else if (str[str.Length - 2] == '1')
+                    else if (binary[binary.Length - 2] == '1')
                     {
                         WorkMode = EnumDongleWorkMode.MUSIC;
                     }

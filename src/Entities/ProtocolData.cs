@@ -123,29 +123,29 @@ public class ProtocolData
         /// </summary>
         private byte[] GetPayload(int tag1, int tag2, byte[] writeData)
         { 
-            byte[] array5 = new byte[40];
-            array5[0] = 0x01;
-            array5[4] = 0x20;
-            array5[8] = 0x02;
-            array5[12] = 0x04;
-            Array.Copy(BitConverter.GetBytes(tag1), 0, array5, 16, 4);
-            array5[20] = 0x03;
-            array5[24] = 0x04;
-            Array.Copy(BitConverter.GetBytes(tag2), 0, array5, 28, 4);
-            array5[32] = 0x04;
+            byte[] message = new byte[40];
+            message[0] = 0x01;
+            message[4] = 0x20;
+            message[8] = 0x02;
+            message[12] = 0x04;
+            Array.Copy(BitConverter.GetBytes(tag1), 0, message, 16, 4);
+            message[20] = 0x03;
+            message[24] = 0x04;
+            Array.Copy(BitConverter.GetBytes(tag2), 0, message, 28, 4);
+            message[32] = 0x04;
             // With no data, type 4 keeps length 0, type 1 keeps length 32, and the message is
             // exactly 40 bytes.
             if (writeData != null && writeData.Length != 0)
             {
                 int length = writeData.Length;
-                Array.Copy(BitConverter.GetBytes(length), 0, array5, 36, 4);
-                array5 = HidDataUtil.ConcatArrays(array5, writeData);
+                Array.Copy(BitConverter.GetBytes(length), 0, message, 36, 4);
+                message = HidDataUtil.ConcatArrays(message, writeData);
 
                 //payload的长度
-                Array.Copy(BitConverter.GetBytes(32 + length), 0, array5, 4, 4);
+                Array.Copy(BitConverter.GetBytes(32 + length), 0, message, 4, 4);
             }
 
-            return array5;
+            return message;
         }
 
 

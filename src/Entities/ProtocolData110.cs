@@ -142,29 +142,29 @@ namespace Lordario.Protocal.Entities
         /// </summary>
         private byte[] GetPayload(int tag1, int tag2, byte[] writeData)
         {
-            byte[] array1 = [0x01, 0x00, 0x00, 0x00, 0x1C, 0x00, 0x00, 0x00];
+            byte[] outerTlv = [0x01, 0x00, 0x00, 0x00, 0x1C, 0x00, 0x00, 0x00];
 
-            byte[] array2 = [0x04, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00];
+            byte[] dataTlv = [0x04, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00];
 
-            byte[] array3 = [0x03, 0x00, 0x00, 0x00, 0x02, 0x00, 0x00, 0x00, 0x02, 0x00];
-            byte[] array4 = [0x02, 0x00, 0x00, 0x00, 0x02, 0x00, 0x00, 0x00, 0x02, 0x00];
+            byte[] tag2Tlv = [0x03, 0x00, 0x00, 0x00, 0x02, 0x00, 0x00, 0x00, 0x02, 0x00];
+            byte[] tag1Tlv = [0x02, 0x00, 0x00, 0x00, 0x02, 0x00, 0x00, 0x00, 0x02, 0x00];
 
             // Each tag is written in two bytes, low byte first, as FromBytes reads it back.
-            array3[8] = (byte)tag2;
-            array3[9] = (byte)(tag2 >> 8);
-            array4[8] = (byte)tag1;
-            array4[9] = (byte)(tag1 >> 8);
+            tag2Tlv[8] = (byte)tag2;
+            tag2Tlv[9] = (byte)(tag2 >> 8);
+            tag1Tlv[8] = (byte)tag1;
+            tag1Tlv[9] = (byte)(tag1 >> 8);
             if (writeData != null && writeData.Length != 0)
             {
                 int length = writeData.Length;
-                Array.Copy(BitConverter.GetBytes(length), 0, array2, 4, 4);
-                array2 = HidDataUtil.ConcatArrays(array2, writeData);
+                Array.Copy(BitConverter.GetBytes(length), 0, dataTlv, 4, 4);
+                dataTlv = HidDataUtil.ConcatArrays(dataTlv, writeData);
                 // Covers everything after this TLV: 5 data bytes give 13 + 10 + 10 = 33, in a
                 // 41-byte message.
-                Array.Copy(BitConverter.GetBytes(array2.Length + array4.Length + array3.Length), 0, array1, 4, 4);
+                Array.Copy(BitConverter.GetBytes(dataTlv.Length + tag1Tlv.Length + tag2Tlv.Length), 0, outerTlv, 4, 4);
             }
 
-            return HidDataUtil.ConcatArrays(array1, array2, array3, array4);
+            return HidDataUtil.ConcatArrays(outerTlv, dataTlv, tag2Tlv, tag1Tlv);
         }
     }
 }

@@ -29,9 +29,9 @@ namespace Lordario.Protocal.Headset
             if (message == null || message.Length < 1)
                 return;
             string hexStr = BitConverter.ToString(message).Replace("-", "").ToUpper();
-            byte[] v = new byte[message.Length - 1];
-            Array.Copy(message, 1, v, 0, v.Length);
-            DataFrame dataFrame = DataFrame.FromBytes(v);
+            byte[] frameBytes = new byte[message.Length - 1];
+            Array.Copy(message, 1, frameBytes, 0, frameBytes.Length);
+            DataFrame dataFrame = DataFrame.FromBytes(frameBytes);
             if (dataFrame == null)
                 return;
             ushort vendor_id = dataFrame.VenderId;

@@ -118,17 +118,17 @@ namespace Lordario.Protocal.Headset
 
                     // Progress is mapped into 2..98 so 0 and 100 stay free for start and finish.
                     // Example: 500 of 1000 bytes gives floor(48)+2 = 50.
-                    var tmp = Math.Floor((double)currentIndex / (double)_fileBytes.Length * 96) + 2;
+                    var progress = Math.Floor((double)currentIndex / (double)_fileBytes.Length * 96) + 2;
 
-                    if (tmp > 98)
+                    if (progress > 98)
                     {
-                        tmp = 98;
+                        progress = 98;
                     }
-                    OTAProgress = (int)tmp;
+                    OTAProgress = (int)progress;
 
 
 
-                    UpgradeProgressEventParam upgradeProgress = new UpgradeProgressEventParam(UpgradeErrorCode.IN_PROGRESS, (int)tmp, this.Name);
+                    UpgradeProgressEventParam upgradeProgress = new UpgradeProgressEventParam(UpgradeErrorCode.IN_PROGRESS, (int)progress, this.Name);
                     //跟以往数据不同 多次初始化
                     Proxy.SendOTAProgress(upgradeProgress);
                     i++;
@@ -168,21 +168,21 @@ namespace Lordario.Protocal.Headset
             // Without a stored MD5, no verification is sent and true is returned.
             if (Proxy.FileMd5 != null)
             {
-                var sarr = new byte[3] { 0x16, 0x00, 0x04 };
-                sarr = HidDataUtil.ConcatArrays(sarr, Proxy.FileMd5);
-                var df = new DataFrame(0xFF, 0x01, 0x00, (byte)sarr.Length, 0x0A, 0x0642, sarr);
+                var buffer = new byte[3] { 0x16, 0x00, 0x04 };
+                buffer = HidDataUtil.ConcatArrays(buffer, Proxy.FileMd5);
+                var df = new DataFrame(0xFF, 0x01, 0x00, (byte)buffer.Length, 0x0A, 0x0642, buffer);
 
                
                 log.Info($"OTAUpgradeIsCsrValidDoneReq");
-                DataFrame asr = Proxy.SendOTAMessage(df);
-                if (asr == null)
+                DataFrame response = Proxy.SendOTAMessage(df);
+                if (response == null)
                 {
                     return false;
                 }
-                var downData = asr.Payload;
+                var downData = response.Payload;
                 // Success needs response command 0x8642 with a zero status in the first payload
                 // byte.
-                return asr.Command == 0x8642 && downData[0] == 0;
+                return response.Command == 0x8642 && downData[0] == 0;
             }
             return true;
         }

@@ -25,7 +25,7 @@ public partial class OpenMeet : IHeadset
     /// <summary>
     /// OTA data frames sent.
     /// </summary>
-    private int j;
+    private int _sentFrameCount;
 
     /// <summary>
     /// The last 4 bytes of the image's MD5.

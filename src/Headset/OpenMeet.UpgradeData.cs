@@ -61,22 +61,21 @@ namespace Lordario.Protocal.Headset
                     byte[] payLoad = new byte[payloadLen];
                     Array.Copy(_fileByte, _dataCount, payLoad, 0, payloadLen);
                     byte[] data = null;
-                    byte[] length2 = new byte[2];
-                    length2 = new byte[2];
+                    byte[] lengthBytes = new byte[2];
                     // The length field counts the flag byte as well as the payload, e.g. 200
                     // payload bytes give 201, written big-endian as 0x00 0xC9.
-                    Array.Copy(BitConverter.GetBytes(payloadLen + 1), length2, 2);
-                    Array.Reverse(length2);
+                    Array.Copy(BitConverter.GetBytes(payloadLen + 1), lengthBytes, 2);
+                    Array.Reverse(lengthBytes);
                     // The chunk reaching the file end carries flag 0x01 instead of 0x00, and that
                     // sets isOTAEnd for the validation request.
                     if (_dataCount + _groupSize >= _fileByte.Length)
                     {
                         isOTAEnd = true;
-                        data = HidDataUtil.ConcatArrays(new byte[][] { new byte[] { 0x04 }, length2, new byte[] { 0x01 }, payLoad });
+                        data = HidDataUtil.ConcatArrays(new byte[][] { new byte[] { 0x04 }, lengthBytes, new byte[] { 0x01 }, payLoad });
                     }
                     else
                     {
-                        data = HidDataUtil.ConcatArrays(new byte[][] { new byte[] { 0x04 }, length2, new byte[1], payLoad });
+                        data = HidDataUtil.ConcatArrays(new byte[][] { new byte[] { 0x04 }, lengthBytes, new byte[1], payLoad });
                     }
                     byte[] allData = HidDataUtil.GetOpenMeetSspUpdataDataWriteData(0x10, 0x04, 0x1d, 0x0c02, data);
                     // A frame over 512 bytes is split in two: the first 512 bytes are re-marked in
@@ -112,7 +111,7 @@ namespace Lordario.Protocal.Headset
                         byte[] response = Proxy.ReadData(stream);
                         stream.Close();
                     }
-                    j += 1;
+                    _sentFrameCount += 1;
                     _dataCount += _groupSize;
                     length -= _mtu;
                     // Progress runs from 2 to 98 by scaling the share of bytes sent over 96

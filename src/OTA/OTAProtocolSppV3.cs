@@ -30,8 +30,8 @@ namespace Lordario.Protocal.OTA
         public void SetTransportVersion()
         {
             log.Info("OTASetTransportVersion");
-            byte[] Data = { 0x07, 0x00, 0x00, 0x00, 0x04 };
-            var dataFrame = new DataFrame(0xff, 3, 0, (byte)Data.Length, 0x001D, 0x000D, Data);
+            byte[] data = { 0x07, 0x00, 0x00, 0x00, 0x04 };
+            var dataFrame = new DataFrame(0xff, 3, 0, (byte)data.Length, 0x001D, 0x000D, data);
 
             _proxy.SendOTAMessage(dataFrame);
         }
@@ -40,8 +40,8 @@ namespace Lordario.Protocal.OTA
         public void GetTransportLength()
         {
             log.Info("OTAGetTransportLength");
-            byte[] Data = { 0x04 };
-            var dataFrame = new DataFrame(0xff, 4, 0, (byte)Data.Length, 0x001D, 0x000C, Data);
+            byte[] data = { 0x04 };
+            var dataFrame = new DataFrame(0xff, 4, 0, (byte)data.Length, 0x001D, 0x000C, data);
 
             _proxy.SendOTAMessage(dataFrame);
         }
@@ -52,8 +52,8 @@ namespace Lordario.Protocal.OTA
         public void RegistrationNotice()
         {
             log.Info("OTARegistrationNotice");
-            byte[] Data = { 0x06 };
-            var dataFrame = new DataFrame(0xff, 3, 0, (byte)Data.Length, 0x001D, 0x0007, Data);
+            byte[] data = { 0x06 };
+            var dataFrame = new DataFrame(0xff, 3, 0, (byte)data.Length, 0x001D, 0x0007, data);
 
             _proxy.SendOTAMessage(dataFrame);
         }
@@ -158,31 +158,31 @@ namespace Lordario.Protocal.OTA
                     // the flag true.
                     if (data.Length > 512)
                     {
-                        var gpt2Length = 512;
-                        var gpt2Data = new byte[gpt2Length];
+                        var firstPackageLength = 512;
+                        var firstPackage = new byte[firstPackageLength];
 
-                        var oehdrData = new byte[data.Length - gpt2Length];
-                        Array.Copy(data, 0, gpt2Data, 0, gpt2Length);
-                        Array.Copy(data, gpt2Length, oehdrData, 0, data.Length - gpt2Length);
+                        var lastPackage = new byte[data.Length - firstPackageLength];
+                        Array.Copy(data, 0, firstPackage, 0, firstPackageLength);
+                        Array.Copy(data, firstPackageLength, lastPackage, 0, data.Length - firstPackageLength);
 
-                        gpt2Data[3] = 247;
-                        gpt2Data[4] = 1;
-                        gpt2Data[5] = 2;
-                        gpt2Data[6] = 1;
-                        _proxy.OTAOpenMeetTransferData(gpt2Data, false);
+                        firstPackage[3] = 247;
+                        firstPackage[4] = 1;
+                        firstPackage[5] = 2;
+                        firstPackage[6] = 1;
+                        _proxy.OTAOpenMeetTransferData(firstPackage, false);
 
                         // Bytes 3 and 4 receive the remainder length, low byte first.
-                        byte[] oehd = { 0x10, 0xa5, 0x5a, 0x00, 0x00, 0x02, 0x02, 0x02, 0x00 };
-                        var size = BitConverter.GetBytes(oehdrData.Length);
+                        byte[] lastPackageHeader = { 0x10, 0xa5, 0x5a, 0x00, 0x00, 0x02, 0x02, 0x02, 0x00 };
+                        var size = BitConverter.GetBytes(lastPackage.Length);
                         // BitConverter is little-endian on the usual platforms, so this keeps the
                         // low two bytes. For example, a 348-byte remainder gives 5C 01.
                         Array.Resize(ref size, 2);
-                        oehd[3] = size[0];
-                        oehd[4] = size[1];
+                        lastPackageHeader[3] = size[0];
+                        lastPackageHeader[4] = size[1];
 
-                        var oehdHhr = HidDataUtil.ConcatArrays(oehd, oehdrData);
+                        var totalLastPackage = HidDataUtil.ConcatArrays(lastPackageHeader, lastPackage);
 
-                        _proxy.OTAOpenMeetTransferData(oehdHhr, true);
+                        _proxy.OTAOpenMeetTransferData(totalLastPackage, true);
                     }
                     else
                     {
