@@ -92,8 +92,6 @@ namespace Lordario.Protocal.Headset
             // it so both parse paths below read from the same offsets.
             if (readDataByte[0] == 0xff)
             {
-                // This allocation is replaced by the ConcatArrays result on the next line.
-                dataFrameArray = new byte[readDataByte.Length + 1];
                 dataFrameArray = HidDataUtil.ConcatArrays(new byte[] { 0x11 }, readDataByte);
             }
             else

@@ -131,7 +131,6 @@ namespace Lordario.Protocal.OTA
                     byte[] allGroupData = null;
 
                     byte[] lengthBytes = new byte[2];
-                    lengthBytes = new byte[2];
                     // The length field is big-endian and counts the flag byte after it. For
                     // example, 837 data bytes give 838 = 0x0346, which is sent as 03 46.
                     Array.Copy(BitConverter.GetBytes(canTransferLength + 1), lengthBytes, 2);
